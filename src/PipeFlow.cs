@@ -20,7 +20,7 @@ namespace RalroNix
             if (mesh == null)
             {
                 MeshBuilder b = new MeshBuilder();
-                b.Tube(new Vector3(0f, -0.5f, 0f), new Vector3(0f, 0.5f, 0f), 0.5f, 14);
+                b.Tube(new Vector3(0f, -0.5f, 0f), new Vector3(0f, 0.5f, 0f), 0.5f, 14, 0f);
                 mesh = b.ToMesh();
             }
             if (material == null)

@@ -50,7 +50,7 @@ namespace RalroNix
             else
             {
                 // fall back to procedural art for that piece
-                Texture2D art = PieceArt.Generate(file.Substring(4, file.Length - 8));
+                Texture2D art = PieceArt.Generate(file.Substring(9, file.Length - 13));
                 art.filterMode = FilterMode.Point;
                 art.wrapMode = TextureWrapMode.Repeat;
                 art.anisoLevel = 0;

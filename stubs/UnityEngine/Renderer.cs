@@ -1,0 +1,218 @@
+// Stand-in for UnityEngine.Renderer, MeshRenderer, MeshFilter and LineRenderer: they keep what they are given (materials, meshes, positions, widths, colours) and draw nothing, written from the plug-in's calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        private Material[] slots = new Material[0];
+
+        // The instances made by material/materials, so each slot is copied once.
+        [NonSerialized]
+        private HashSet<Material> instances;
+
+        public Material sharedMaterial
+        {
+            get { return slots.Length > 0 ? slots[0] : null; }
+            set
+            {
+                if (slots.Length == 0)
+                {
+                    slots = new Material[1];
+                }
+                slots[0] = value;
+            }
+        }
+
+        public Material[] sharedMaterials
+        {
+            get { return (Material[])slots.Clone(); }
+            set { slots = value == null ? new Material[0] : (Material[])value.Clone(); }
+        }
+
+        // This renderer's own copy of its first material, made on first use.
+        public Material material
+        {
+            get
+            {
+                if (slots.Length == 0 || slots[0] == null)
+                {
+                    return null;
+                }
+                Instance(0);
+                return slots[0];
+            }
+            set { sharedMaterial = value; }
+        }
+
+        // This renderer's own copies of its materials, made on first use.
+        public Material[] materials
+        {
+            get
+            {
+                for (int i = 0; i < slots.Length; i++)
+                {
+                    Instance(i);
+                }
+                return (Material[])slots.Clone();
+            }
+            set { sharedMaterials = value; }
+        }
+
+        private void Instance(int slot)
+        {
+            Material m = slots[slot];
+            if (m == null)
+            {
+                return;
+            }
+            if (instances == null)
+            {
+                instances = new HashSet<Material>();
+            }
+            if (instances.Contains(m))
+            {
+                return;
+            }
+            Material copy = new Material(m);
+            copy.name = m.name + " (Instance)";
+            instances.Add(copy);
+            slots[slot] = copy;
+        }
+
+        // The world box around what is drawn.
+        public Bounds bounds
+        {
+            get { return WorldBounds(); }
+        }
+
+        internal virtual Bounds WorldBounds()
+        {
+            MeshFilter filter = GetComponent<MeshFilter>();
+            if (filter == null || filter.sharedMesh == null)
+            {
+                return new Bounds(transform.position, Vector3.zero);
+            }
+            return Transformed(filter.sharedMesh.bounds, transform.localToWorldMatrix);
+        }
+
+        internal static Bounds Transformed(Bounds local, Matrix4x4 map)
+        {
+            Bounds world = new Bounds(map.MultiplyPoint3x4(local.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 corner = local.center + new Vector3(
+                    (i & 1) == 0 ? -local.extents.x : local.extents.x,
+                    (i & 2) == 0 ? -local.extents.y : local.extents.y,
+                    (i & 4) == 0 ? -local.extents.z : local.extents.z);
+                world.Encapsulate(map.MultiplyPoint3x4(corner));
+            }
+            return world;
+        }
+    }
+
+    public class MeshRenderer : Renderer
+    {
+    }
+
+    public sealed class MeshFilter : Component
+    {
+        private Mesh meshValue;
+
+        [NonSerialized]
+        private Mesh instance;
+
+        public Mesh sharedMesh
+        {
+            get { return meshValue; }
+            set { meshValue = value; }
+        }
+
+        // This filter's own copy of its mesh, made on first use.
+        public Mesh mesh
+        {
+            get
+            {
+                if (meshValue == null)
+                {
+                    meshValue = new Mesh();
+                    instance = meshValue;
+                }
+                else if (!ReferenceEquals(meshValue, instance))
+                {
+                    instance = meshValue.Duplicate(meshValue.name + " Instance");
+                    meshValue = instance;
+                }
+                return meshValue;
+            }
+            set
+            {
+                meshValue = value;
+                instance = value;
+            }
+        }
+    }
+
+    public enum LineAlignment
+    {
+        View,
+        TransformZ
+    }
+
+    public sealed class LineRenderer : Renderer
+    {
+        private Vector3[] points = new Vector3[0];
+
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public LineAlignment alignment { get; set; } = LineAlignment.View;
+
+        public int positionCount
+        {
+            get { return points.Length; }
+            set { Array.Resize(ref points, Math.Max(0, value)); }
+        }
+
+        public void SetPosition(int index, Vector3 position)
+        {
+            points[index] = position;
+        }
+
+        public Vector3 GetPosition(int index)
+        {
+            return points[index];
+        }
+
+        public void SetPositions(Vector3[] positions)
+        {
+            Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
+        }
+
+        internal override Bounds WorldBounds()
+        {
+            if (points.Length == 0)
+            {
+                return new Bounds(transform.position, Vector3.zero);
+            }
+            Vector3 first = useWorldSpace ? points[0] : transform.TransformPoint(points[0]);
+            Bounds box = new Bounds(first, Vector3.zero);
+            foreach (Vector3 p in points)
+            {
+                box.Encapsulate(useWorldSpace ? p : transform.TransformPoint(p));
+            }
+            return box;
+        }
+    }
+}

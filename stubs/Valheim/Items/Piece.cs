@@ -1,0 +1,294 @@
+// Stand-in for Valheim's Piece, PieceTable, CraftingStation, WearNTear and EffectList: written from the plug-in's calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+public class Piece : MonoBehaviour
+{
+    // Every live piece (placed pieces and the placement ghost).
+    public static List<Piece> s_allPieces = new List<Piece>();
+
+    private const string CreatorKey = "creator";
+
+    public string m_name = "";
+    public string m_description = "";
+    public Sprite m_icon;
+    public PieceCategory m_category = PieceCategory.Misc;
+    public bool m_enabled = true;
+    public Requirement[] m_resources = new Requirement[0];
+    public CraftingStation m_craftingStation;
+    public bool m_canRotate = true;
+    public bool m_canBeRemoved = true;
+    public bool m_repairPiece;
+    public bool m_groundPiece;
+    public bool m_groundOnly;
+    public bool m_allowedInDungeons;
+    public bool m_targetNonPlayerBuilt = true;
+    public int m_comfort;
+    public EffectList m_placeEffect = new EffectList();
+
+    [NonSerialized]
+    public ZNetView m_nview;
+    [NonSerialized]
+    public long m_creator;
+
+    private void Awake()
+    {
+        s_allPieces.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.GetZDO() != null)
+        {
+            m_creator = m_nview.GetZDO().GetLong(CreatorKey, 0L);
+        }
+    }
+
+    private void OnDestroy()
+    {
+        s_allPieces.Remove(this);
+    }
+
+    // The player who built the piece; stored in the ZDO by its owner.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public void SetCreator(long uid)
+    {
+        m_creator = uid;
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
+        {
+            m_nview.GetZDO().Set(CreatorKey, uid);
+        }
+    }
+
+    public long GetCreator()
+    {
+        if (m_nview != null && m_nview.IsValid())
+        {
+            return m_nview.GetZDO().GetLong(CreatorKey, m_creator);
+        }
+        return m_creator;
+    }
+
+    public bool IsPlacedByPlayer()
+    {
+        return GetCreator() != 0L;
+    }
+
+    public bool IsCreator()
+    {
+        return Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
+    }
+
+    public int GetComfort()
+    {
+        return m_comfort;
+    }
+
+    public enum PieceCategory
+    {
+        Misc = 0,
+        Crafting = 1,
+        BuildingWorkbench = 2,
+        BuildingStonecutter = 3,
+        Furniture = 4,
+        Max = 5,
+        All = 100
+    }
+
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+
+        public int GetAmount(int qualityLevel)
+        {
+            return qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+        }
+    }
+}
+
+// A tool's build menu: the piece prefabs it builds and the one selected.
+public class PieceTable : MonoBehaviour
+{
+    public List<GameObject> m_pieces = new List<GameObject>();
+    public bool m_useCategories = true;
+    public bool m_canRemovePieces = true;
+    public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
+    public List<string> m_categoryLabels = new List<string>();
+    public Piece.PieceCategory m_selectedCategory = Piece.PieceCategory.Misc;
+    // Index into m_pieces.
+    public int m_selectedPiece;
+
+    public Piece GetSelectedPiece()
+    {
+        if (m_selectedPiece < 0 || m_selectedPiece >= m_pieces.Count || m_pieces[m_selectedPiece] == null)
+        {
+            return null;
+        }
+        return m_pieces[m_selectedPiece].GetComponent<Piece>();
+    }
+
+    public GameObject GetSelectedPrefab()
+    {
+        Piece piece = GetSelectedPiece();
+        return piece != null ? piece.gameObject : null;
+    }
+
+    public void SetSelected(int index)
+    {
+        m_selectedPiece = Mathf.Clamp(index, 0, Mathf.Max(0, m_pieces.Count - 1));
+        Piece piece = GetSelectedPiece();
+        if (piece != null)
+        {
+            m_selectedCategory = piece.m_category;
+        }
+    }
+
+    // Selects a piece by its prefab (or a piece of it); false when the table does not hold it.
+    public bool SetSelected(GameObject prefab)
+    {
+        int index = prefab != null ? m_pieces.FindIndex(p => p == prefab || (p != null && p.name == Utils.GetPrefabName(prefab))) : -1;
+        if (index < 0)
+        {
+            return false;
+        }
+        SetSelected(index);
+        return true;
+    }
+
+    public List<Piece> GetPiecesInCategory(Piece.PieceCategory category)
+    {
+        List<Piece> list = new List<Piece>();
+        foreach (GameObject prefab in m_pieces)
+        {
+            Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
+            if (piece != null && (category == Piece.PieceCategory.All || piece.m_category == category))
+            {
+                list.Add(piece);
+            }
+        }
+        return list;
+    }
+
+    public void NextPiece()
+    {
+        if (m_pieces.Count > 0)
+        {
+            SetSelected((m_selectedPiece + 1) % m_pieces.Count);
+        }
+    }
+
+    public void PrevPiece()
+    {
+        if (m_pieces.Count > 0)
+        {
+            SetSelected((m_selectedPiece + m_pieces.Count - 1) % m_pieces.Count);
+        }
+    }
+}
+
+public class CraftingStation : MonoBehaviour
+{
+    public string m_name = "";
+    public Sprite m_icon;
+    public float m_rangeBuild = 10f;
+    public float m_useDistance = 2f;
+
+    public int GetLevel()
+    {
+        return 1;
+    }
+}
+
+// Health of a built piece; destroying it runs m_onDestroyed and removes the object.
+public class WearNTear : MonoBehaviour
+{
+    public float m_health = 100f;
+    public EffectList m_destroyedEffect = new EffectList();
+
+    [NonSerialized]
+    public ZNetView m_nview;
+    [NonSerialized]
+    public Action m_onDestroyed;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    // The hammer's remove.
+    public void Remove()
+    {
+        Destroy();
+    }
+
+    public void Damage(float amount)
+    {
+        m_health -= amount;
+        if (m_health <= 0f)
+        {
+            Destroy();
+        }
+    }
+
+    public void Destroy()
+    {
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())
+        {
+            m_nview.ClaimOwnership();
+        }
+        m_onDestroyed?.Invoke();
+        m_destroyedEffect.Create(transform.position, transform.rotation);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Destroy();
+        }
+        else
+        {
+            Object.Destroy(gameObject);
+        }
+    }
+}
+
+// Effects a piece or machine plays: each entry's prefab is instantiated (drawing and sound do nothing here).
+[Serializable]
+public class EffectList
+{
+    public EffectData[] m_effectPrefabs = new EffectData[0];
+
+    public bool HasEffects()
+    {
+        return m_effectPrefabs != null && Array.Exists(m_effectPrefabs, e => e != null && e.m_enabled && e.m_prefab != null);
+    }
+
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    {
+        List<GameObject> made = new List<GameObject>();
+        foreach (EffectData effect in m_effectPrefabs ?? new EffectData[0])
+        {
+            if (effect == null || !effect.m_enabled || effect.m_prefab == null || (variant >= 0 && effect.m_variant >= 0 && effect.m_variant != variant))
+            {
+                continue;
+            }
+            GameObject go = Object.Instantiate(effect.m_prefab, basePos, baseRot);
+            if (baseParent != null && effect.m_attach)
+            {
+                go.transform.SetParent(baseParent, true);
+            }
+            go.transform.localScale = go.transform.localScale * scale;
+            made.Add(go);
+        }
+        return made.ToArray();
+    }
+
+    [Serializable]
+    public class EffectData
+    {
+        public GameObject m_prefab;
+        public bool m_enabled = true;
+        public int m_variant = -1;
+        public bool m_attach;
+    }
+}
