@@ -41,6 +41,13 @@ public static class GameHost
 
         Game = new GameObject("_Game").AddComponent<Game>();
 
+        // Flat ground at height 0.
+        GameObject ground = new GameObject("Terrain");
+        ground.layer = LayerMask.NameToLayer("terrain");
+        BoxCollider groundBox = ground.AddComponent<BoxCollider>();
+        groundBox.size = new Vector3(2000f, 1f, 2000f);
+        groundBox.center = new Vector3(0f, -0.5f, 0f);
+
         GameObject playerObject = Object.Instantiate(GameContent.PlayerPrefab, Vector3.zero, Quaternion.identity);
         Player = playerObject.GetComponent<Player>();
         Player.SetLocalPlayer();
