@@ -123,7 +123,7 @@ namespace RalroNix
                 AddCylinder(v, uv, t, new Vector3(side2 * 0.105f, 0.08f, 0f), new Vector3(side2, 0f, 0f), 0.058f, 0.060f, 16);
             }
             Mesh m = new Mesh();
-            m.name = side == 0 ? AdapterDualName : "DRAROVIO_AdapterSingle";
+            m.name = side == 0 ? AdapterDualName : side > 0 ? AdapterInName : AdapterOutName;
             m.SetVertices(v);
             UvPack.Track(m, uv, t);
             m.SetTriangles(t, 0);
