@@ -1,6 +1,7 @@
 // Stand-in for Valheim's Hud: the radial menu and the build menu (piece selection window) it holds, written from the
 // plug-in's calls.
 using System.Runtime.CompilerServices;
+using TMPro;
 using UnityEngine;
 using Valheim.UI;
 
@@ -10,6 +11,8 @@ public class Hud : MonoBehaviour
 
     public RadialBase m_radialMenu;
     public GameObject m_pieceSelectionWindow;
+    // The hovered object's text by the crosshair.
+    public TMP_Text m_hoverName;
 
     // Parts not given are made plain: an inactive radial with its element container, a closed build menu, and
     // the radial's data when none is loaded.
@@ -32,6 +35,12 @@ public class Hud : MonoBehaviour
             m_pieceSelectionWindow.SetActive(false);
             m_pieceSelectionWindow.transform.SetParent(transform, false);
         }
+        if (m_hoverName == null)
+        {
+            GameObject hover = new GameObject("HoverName", typeof(RectTransform));
+            hover.transform.SetParent(transform, false);
+            m_hoverName = hover.AddComponent<TextMeshProUGUI>();
+        }
         if (RadialData.SO == null || RadialData.SO.EmoteElement == null)
         {
             RadialData.Init(RadialDataSO.Plain());
@@ -46,10 +55,14 @@ public class Hud : MonoBehaviour
         }
     }
 
-    // In place mode the right mouse button opens and shuts the build menu; out of it the menu is shut.
+    // The crosshair shows what the player hovers. In place mode the right mouse button opens and shuts the build
+    // menu; out of it the menu is shut.
     public void Update()
     {
         Player player = Player.m_localPlayer;
+        GameObject hovering = player != null ? player.GetHoverObject() : null;
+        Hoverable hoverable = hovering != null ? hovering.GetComponentInParent<Hoverable>() : null;
+        m_hoverName.text = hoverable != null ? hoverable.GetHoverText() : string.Empty;
         if (player == null || !player.InPlaceMode())
         {
             if (m_pieceSelectionWindow.activeSelf)

@@ -37,8 +37,13 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
+    // Escape or Tab shuts the open window.
     public void Update()
     {
+        if (visible && (Input.GetKeyDown(KeyCode.Escape) || Input.GetKeyDown(KeyCode.Tab)))
+        {
+            Hide();
+        }
         UpdateContainer(Player.m_localPlayer);
     }
 

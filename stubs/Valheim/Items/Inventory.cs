@@ -177,6 +177,23 @@ public class Inventory
         return true;
     }
 
+    // Moves a stack from another inventory into this one through AddItem, as a click on it does; what was left stays.
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
+    {
+        if (item == null || fromInventory == null || !fromInventory.ContainsItem(item))
+        {
+            return false;
+        }
+        ItemDrop.ItemData copy = item.Clone();
+        bool all = AddItem(copy);
+        int moved = all ? item.m_stack : item.m_stack - copy.m_stack;
+        if (moved > 0)
+        {
+            fromInventory.RemoveItem(item, moved);
+        }
+        return all;
+    }
+
     // Moves every item of another inventory here, as far as they fit.
     public void MoveAll(Inventory fromInventory)
     {

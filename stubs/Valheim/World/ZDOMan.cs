@@ -21,7 +21,9 @@ public class ZDOMan
     // Stand-in choice: the ZDOs whose sector lies outside the grid, by sector, so a ZDO is never in both.
     public readonly Dictionary<Vector2i, List<ZDO>> m_portalObjects = new Dictionary<Vector2i, List<ZDO>>();
 
-    private uint m_nextUid = 1u;
+    // Ids stay unique for the life of the process, as the game's are across sessions, so what the plug-in keeps by
+    // id from an earlier boot never meets a new object.
+    private static uint s_nextUid = 1u;
 
     public ZDOMan()
     {
@@ -54,10 +56,10 @@ public class ZDOMan
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         long session = GetSessionID();
-        ZDOID uid = new ZDOID(session, m_nextUid++);
+        ZDOID uid = new ZDOID(session, s_nextUid++);
         while (m_objectsByID.ContainsKey(uid))
         {
-            uid = new ZDOID(session, m_nextUid++);
+            uid = new ZDOID(session, s_nextUid++);
         }
         ZDO zdo = new ZDO(uid, position);
         zdo.m_prefab = prefabHash;
@@ -147,7 +149,7 @@ public class ZDOMan
     {
         ZPackage pkg = new ZPackage();
         List<ZDO> all = GetAllZDOs().FindAll(z => z.m_persistent);
-        pkg.Write(m_nextUid);
+        pkg.Write(s_nextUid);
         pkg.Write(all.Count);
         foreach (ZDO zdo in all)
         {
@@ -161,7 +163,7 @@ public class ZDOMan
     public void LoadWorld(byte[] data)
     {
         ZPackage pkg = new ZPackage(data);
-        m_nextUid = Math.Max(m_nextUid, pkg.ReadUInt());
+        s_nextUid = Math.Max(s_nextUid, pkg.ReadUInt());
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {
