@@ -31,27 +31,25 @@ internal static class Program
         System.Console.WriteLine("Settings: " + Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg"));
 
         // Two chests with storage adapters on top and a conveyor between them, built with the hammer.
-        Piece a = Build("piece_chest_wood", new Vector3(-1.2f, 0f, 3f));
-        Piece b = Build("piece_chest_wood", new Vector3(1.2f, 0f, 3f));
-        Piece fromA = Build("DRAROVIO_AdapterDual", new Vector3(-1.2f, 0.8f, 3f));
-        Piece intoB = Build("DRAROVIO_AdapterDual", new Vector3(1.2f, 0.8f, 3f));
-        Piece conveyor = Build("DRAROVIO_Conveyor", new Vector3(0f, 0f, 2f));
+        Piece a = Play.Build("piece_chest_wood", new Vector3(-1.2f, 0f, 3f));
+        Piece b = Play.Build("piece_chest_wood", new Vector3(1.2f, 0f, 3f));
+        Piece fromA = Play.Build("DRAROVIO_AdapterDual", new Vector3(-1.2f, 0.8f, 3f));
+        Piece intoB = Play.Build("DRAROVIO_AdapterDual", new Vector3(1.2f, 0.8f, 3f));
+        Piece conveyor = Play.Build("DRAROVIO_Conveyor", new Vector3(0f, 0f, 2f));
         a.GetComponent<Container>().GetInventory().AddItem(GameHost.MakeItem("Wood", 20));
         a.GetComponent<Container>().GetInventory().AddItem(GameHost.MakeItem("Stone", 5));
         Host.Run(1f);
 
         // Pipes drawn with the link tool: click an output socket, then the input socket it leads to.
-        Select(Plugin.LinkToolName, Plugin.PipeToolName);
-        Click(fromA.transform.TransformPoint(new Vector3(-0.16f, 0.105f, 0f)));
-        Click(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, -0.182f)));
-        Click(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, 0.182f)));
-        Click(intoB.transform.TransformPoint(new Vector3(0.16f, 0.105f, 0f)));
+        Play.Select(Plugin.LinkToolName, Plugin.PipeToolName);
+        Link(fromA.transform.TransformPoint(new Vector3(-0.16f, 0.105f, 0f)));
+        Link(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, -0.182f)));
+        Link(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, 0.182f)));
+        Link(intoB.transform.TransformPoint(new Vector3(0.16f, 0.105f, 0f)));
 
         // Use on the conveyor turns it on; it moves one of each stack every two seconds.
-        Aim(conveyor.transform.position + Vector3.up * 0.15f);
-        Input.Press(KeyCode.E);
-        Host.Step();
-        Input.Release(KeyCode.E);
+        Play.Aim(conveyor.transform.position + Vector3.up * 0.15f);
+        Play.Tap(KeyCode.E);
         Host.Run(6f);
         System.Console.WriteLine("Message: " + MessageHud.instance.m_shown.Last().Text);
         System.Console.WriteLine("Chest A: " + Contents(a));
@@ -59,38 +57,12 @@ internal static class Program
         return 0;
     }
 
-    private static void Aim(Vector3 target)
+    // A click on a socket with the pipe tool, then a moment before the next.
+    private static void Link(Vector3 socket)
     {
-        Player.m_localPlayer.m_eye.rotation = Quaternion.LookRotation(target - Player.m_localPlayer.m_eye.position);
-        Host.Step();
-    }
-
-    private static void Click(Vector3 target)
-    {
-        Aim(target);
-        Input.PressMouse(0);
-        Host.Step();
-        Input.ReleaseMouse(0);
+        Play.Aim(socket);
+        Play.Click();
         Host.Run(0.25f);
-    }
-
-    private static void Select(string tool, string piece)
-    {
-        GameHost.Equip(tool);
-        Host.Step();
-        Player player = Player.m_localPlayer;
-        player.SetSelectedPiece(player.m_buildPieces.m_pieces.First(p => p.name == piece).GetComponent<Piece>());
-        Host.Step();
-    }
-
-    // Places a hammer piece where the crosshair meets the target; the new piece.
-    private static Piece Build(string piece, Vector3 target)
-    {
-        Select("Hammer", piece);
-        Aim(target);
-        Piece[] before = Piece.s_allPieces.ToArray();
-        Click(target);
-        return Piece.s_allPieces.First(p => !before.Contains(p) && p.name.StartsWith(piece));
     }
 
     private static string Contents(Piece box)
