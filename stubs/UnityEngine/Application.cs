@@ -14,11 +14,6 @@ namespace UnityEngine
             get { return Folder("TemporaryCache"); }
         }
 
-        public static string persistentDataPath
-        {
-            get { return Folder("PersistentData"); }
-        }
-
         private static string Folder(string name)
         {
             string path = Path.Combine(Path.GetTempPath(), "UnityStandIn", name);

@@ -8,11 +8,8 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 65f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
 
         private float aspectValue = -1f;
@@ -87,27 +84,6 @@ namespace UnityEngine
         {
             Vector3 v = WorldToViewportPoint(position);
             return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-
-        // A ray from the near plane through the viewport point (0..1 from the bottom-left).
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            Transform t = transform;
-            float x = position.x * 2f - 1f;
-            float y = position.y * 2f - 1f;
-            if (orthographic)
-            {
-                Vector3 start = new Vector3(x * orthographicSize * aspect, y * orthographicSize, nearClipPlane);
-                return new Ray(t.position + t.rotation * start, t.rotation * Vector3.forward);
-            }
-            float tan = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            Vector3 local = new Vector3(x * tan * aspect, y * tan, 1f);
-            return new Ray(t.position + t.rotation * (local * nearClipPlane), (t.rotation * local).normalized);
-        }
-
-        public Ray ScreenPointToRay(Vector3 pos)
-        {
-            return ViewportPointToRay(new Vector3(pos.x / pixelWidth, pos.y / pixelHeight, pos.z));
         }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for Unity's colliders (Collider, BoxCollider, SphereCollider, CapsuleCollider, MeshCollider) and
-// Rigidbody: written from the plug-in's calls, with the world-space geometry that Physics queries use.
+// Stand-in for Unity's colliders (Collider, BoxCollider, SphereCollider, CapsuleCollider, MeshCollider):
+// written from the plug-in's calls, with the world-space geometry that Physics queries use.
 using System;
 using System.Collections.Generic;
 
@@ -21,11 +21,6 @@ namespace UnityEngine
         public Bounds bounds
         {
             get { return WorldBounds(); }
-        }
-
-        public Rigidbody attachedRigidbody
-        {
-            get { return GetComponentInParent<Rigidbody>(); }
         }
 
         // The nearest point of the collider to a position; the position itself when inside.
@@ -58,11 +53,10 @@ namespace UnityEngine
         }
 
         // First entry of the ray (unit direction) into the collider within maxDistance; rays that start inside miss.
-        internal virtual bool Cast(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal, out int triangle)
+        internal virtual bool Cast(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
         {
             distance = 0f;
             normal = Vector3.zero;
-            triangle = -1;
             return false;
         }
     }
@@ -96,11 +90,10 @@ namespace UnityEngine
         }
 
         // Slab method in the box's own frame.
-        internal override bool Cast(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal, out int triangle)
+        internal override bool Cast(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
         {
             distance = 0f;
             normal = Vector3.zero;
-            triangle = -1;
             Frame(out Vector3 c, out Quaternion r, out Vector3 e);
             Quaternion inv = Quaternion.Inverse(r);
             Vector3 o = inv * (origin - c);
@@ -170,11 +163,10 @@ namespace UnityEngine
             return Math.Max(0f, Vector3.Distance(point, c) - rad);
         }
 
-        internal override bool Cast(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal, out int triangle)
+        internal override bool Cast(Vector3 origin, Vector3 direction, float maxDistance, out float distance, out Vector3 normal)
         {
             distance = 0f;
             normal = Vector3.zero;
-            triangle = -1;
             Frame(out Vector3 c, out float rad);
             if (!Geometry.RaySphere(origin, direction, c, rad, out float t) || t > maxDistance)
             {
@@ -239,11 +231,10 @@ namespace UnityEngine
             return Math.Max(0f, Vector3.Distance(point, Geometry.ClosestOnSegment(point, a, b)) - rad);
         }
 
-        internal override bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal, out int triangle)
+        internal override bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal)
         {
             distance = 0f;
             normal = Vector3.zero;
-            triangle = -1;
             Frame(out Vector3 a, out Vector3 b, out float rad);
             if (Vector3.Distance(origin, Geometry.ClosestOnSegment(origin, a, b)) < rad)
             {
@@ -441,11 +432,10 @@ namespace UnityEngine
         }
 
         // Both faces of a triangle are hit; the normal faces the ray.
-        internal override bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal, out int triangle)
+        internal override bool Cast(Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal)
         {
             distance = 0f;
             normal = Vector3.zero;
-            triangle = -1;
             if (!Triangles(out Vector3[] world, out int[] tris))
             {
                 return false;
@@ -463,13 +453,11 @@ namespace UnityEngine
                 if (Geometry.RayTriangle(origin, dir, a, b, c, out float t) && t < best)
                 {
                     best = t;
-                    triangle = i / 3;
                     normal = Vector3.Cross(b - a, c - a).normalized;
                 }
             }
-            if (triangle < 0 || best > maxDistance)
+            if (float.IsPositiveInfinity(best) || best > maxDistance)
             {
-                triangle = -1;
                 normal = Vector3.zero;
                 return false;
             }
@@ -480,15 +468,6 @@ namespace UnityEngine
             distance = best;
             return true;
         }
-    }
-
-    public class Rigidbody : Component
-    {
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
     }
 
     // Shared geometry for the collider shapes.

@@ -161,8 +161,6 @@ namespace UnityEngine
         [NonSerialized]
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
         internal void Wake()
         {
             if (awoken)
@@ -259,21 +257,6 @@ namespace UnityEngine
                 coroutines.Remove(c);
             }
             return c;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            coroutines.Remove(routine);
-        }
-
-        public void StopAllCoroutines()
-        {
-            coroutines.Clear();
-        }
-
-        public static void print(object message)
-        {
-            Debug.Log(message);
         }
     }
 }

@@ -34,8 +34,6 @@ namespace UnityEngine
         private static GUISkin skinValue;
 
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static int depth { get; set; }
         public static bool enabled { get; set; } = true;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
@@ -157,16 +155,6 @@ namespace UnityEngine
             this.top = top;
             this.bottom = bottom;
         }
-
-        public int horizontal
-        {
-            get { return left + right; }
-        }
-
-        public int vertical
-        {
-            get { return top + bottom; }
-        }
     }
 
     public class GUIStyle
@@ -198,20 +186,6 @@ namespace UnityEngine
             wordWrap = other.wordWrap;
             normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-        }
-
-        // An estimate: half the font size per character, one and a fifth of it per line, plus padding.
-        public Vector2 CalcSize(GUIContent content)
-        {
-            string text = content != null && content.text != null ? content.text : "";
-            float size = fontSize > 0 ? fontSize : 13f;
-            string[] lines = text.Split('\n');
-            int longest = 0;
-            foreach (string line in lines)
-            {
-                longest = System.Math.Max(longest, line.Length);
-            }
-            return new Vector2(longest * size * 0.5f + padding.horizontal, lines.Length * size * 1.2f + padding.vertical);
         }
     }
 

@@ -148,27 +148,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
-
-        public static float unscaledTime
-        {
-            get { return time; }
-        }
-
-        public static float unscaledDeltaTime
-        {
-            get { return deltaTime; }
-        }
-
-        public static float realtimeSinceStartup
-        {
-            get { return time; }
-        }
-
-        public static float fixedDeltaTime
-        {
-            get { return 0.02f; }
-        }
     }
 
     public class YieldInstruction
@@ -252,11 +231,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message)
-        {
-            System.Console.WriteLine(message);
-        }
-
         public static void LogWarning(object message)
         {
             System.Console.WriteLine("Warning: " + message);

@@ -19,21 +19,6 @@ namespace UnityEngine
         public static Vector3 mousePosition { get; private set; } = new Vector3(960f, 540f, 0f);
         public static Vector2 mouseScrollDelta { get; private set; }
 
-        public static bool anyKey
-        {
-            get
-            {
-                foreach (KeyState state in Keys.Values)
-                {
-                    if (state.Held)
-                    {
-                        return true;
-                    }
-                }
-                return false;
-            }
-        }
-
         public static bool GetKey(KeyCode key)
         {
             return Keys.TryGetValue(key, out KeyState state) && state.Held;
@@ -112,14 +97,6 @@ namespace UnityEngine
             mouseScrollDelta = new Vector2(0f, delta);
         }
 
-        // Stand-in only: releases everything and centres the mouse, for a fresh start.
-        public static void ResetInput()
-        {
-            Keys.Clear();
-            mousePosition = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
-            mouseScrollDelta = Vector2.zero;
-        }
-
         private static KeyState State(KeyCode key)
         {
             if (!Keys.TryGetValue(key, out KeyState state))
@@ -136,16 +113,8 @@ namespace UnityEngine
         }
     }
 
-    public enum CursorLockMode
-    {
-        None,
-        Locked,
-        Confined
-    }
-
     public static class Cursor
     {
         public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
     }
 }

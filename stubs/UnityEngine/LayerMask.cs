@@ -37,15 +37,6 @@ namespace UnityEngine
             return System.Array.IndexOf(Names, layerName);
         }
 
-        public static string LayerToName(int layer)
-        {
-            if (layer < 0 || layer >= Names.Length)
-            {
-                return "";
-            }
-            return Names[layer] ?? "";
-        }
-
         // Unknown names add nothing.
         public static int GetMask(params string[] layerNames)
         {

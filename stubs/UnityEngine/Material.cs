@@ -214,19 +214,9 @@ namespace UnityEngine
             return names.ToArray();
         }
 
-        public void EnableKeyword(string keyword)
-        {
-            keywords.Add(keyword);
-        }
-
         public void DisableKeyword(string keyword)
         {
             keywords.Remove(keyword);
-        }
-
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return keywords.Contains(keyword);
         }
     }
 }

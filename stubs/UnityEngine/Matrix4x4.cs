@@ -94,27 +94,12 @@ namespace UnityEngine
             return m;
         }
 
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 result = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return w == 0f ? result : result / w;
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 p)
         {
             return new Vector3(
                 m00 * p.x + m01 * p.y + m02 * p.z + m03,
                 m10 * p.x + m11 * p.y + m12 * p.z + m13,
                 m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        }
-
-        public Vector3 MultiplyVector(Vector3 v)
-        {
-            return new Vector3(
-                m00 * v.x + m01 * v.y + m02 * v.z,
-                m10 * v.x + m11 * v.y + m12 * v.z,
-                m20 * v.x + m21 * v.y + m22 * v.z);
         }
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
@@ -133,70 +118,6 @@ namespace UnityEngine
                 }
             }
             return m;
-        }
-
-        // General inverse by Gauss-Jordan elimination; a singular matrix gives all zeros.
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                double[,] a = new double[4, 8];
-                for (int row = 0; row < 4; row++)
-                {
-                    for (int column = 0; column < 4; column++)
-                    {
-                        a[row, column] = this[row, column];
-                    }
-                    a[row, row + 4] = 1.0;
-                }
-                for (int column = 0; column < 4; column++)
-                {
-                    int pivot = column;
-                    for (int row = column + 1; row < 4; row++)
-                    {
-                        if (Math.Abs(a[row, column]) > Math.Abs(a[pivot, column]))
-                        {
-                            pivot = row;
-                        }
-                    }
-                    if (Math.Abs(a[pivot, column]) < 1e-12)
-                    {
-                        return new Matrix4x4();
-                    }
-                    for (int k = 0; k < 8; k++)
-                    {
-                        double swap = a[column, k];
-                        a[column, k] = a[pivot, k];
-                        a[pivot, k] = swap;
-                    }
-                    double scale = 1.0 / a[column, column];
-                    for (int k = 0; k < 8; k++)
-                    {
-                        a[column, k] *= scale;
-                    }
-                    for (int row = 0; row < 4; row++)
-                    {
-                        double factor = a[row, column];
-                        if (row == column || factor == 0.0)
-                        {
-                            continue;
-                        }
-                        for (int k = 0; k < 8; k++)
-                        {
-                            a[row, k] -= factor * a[column, k];
-                        }
-                    }
-                }
-                Matrix4x4 m = new Matrix4x4();
-                for (int row = 0; row < 4; row++)
-                {
-                    for (int column = 0; column < 4; column++)
-                    {
-                        m[row, column] = (float)a[row, column + 4];
-                    }
-                }
-                return m;
-            }
         }
 
         public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);

@@ -61,11 +61,6 @@ namespace UnityEngine
             }
         }
 
-        public int vertexCount
-        {
-            get { return vertexData.Length; }
-        }
-
         public int subMeshCount
         {
             get { return subMeshes.Count; }
@@ -148,11 +143,6 @@ namespace UnityEngine
             subMeshCount = Math.Max(subMeshCount, submesh + 1);
             subMeshes[submesh] = Copy(triangles);
             RecalculateBounds();
-        }
-
-        public int[] GetTriangles(int submesh)
-        {
-            return (int[])subMeshes[submesh].Clone();
         }
 
         // The box around every vertex.

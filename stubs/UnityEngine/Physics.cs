@@ -18,7 +18,6 @@ namespace UnityEngine
         internal Vector3 m_Point;
         internal Vector3 m_Normal;
         internal float m_Distance;
-        internal int m_Triangle;
         internal Collider m_Collider;
 
         public Vector3 point
@@ -39,12 +38,6 @@ namespace UnityEngine
             set { m_Distance = value; }
         }
 
-        // Index of the hit triangle for a MeshCollider, otherwise -1.
-        public int triangleIndex
-        {
-            get { return m_Collider is MeshCollider ? m_Triangle : -1; }
-        }
-
         public Collider collider
         {
             get { return m_Collider; }
@@ -53,11 +46,6 @@ namespace UnityEngine
         public Transform transform
         {
             get { return m_Collider != null ? m_Collider.transform : null; }
-        }
-
-        public Rigidbody rigidbody
-        {
-            get { return m_Collider != null ? m_Collider.attachedRigidbody : null; }
         }
     }
 
@@ -94,20 +82,10 @@ namespace UnityEngine
             return found;
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         // One hit per collider, in no particular order.
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
         }
 
         // Colliders touching or inside the sphere.
@@ -123,11 +101,6 @@ namespace UnityEngine
                 }
             }
             return found.ToArray();
-        }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CheckCapsule(position, position, radius, layerMask, queryTriggerInteraction);
         }
 
         // True when any collider touches the capsule around the segment start-end.
@@ -156,14 +129,13 @@ namespace UnityEngine
             Vector3 dir = direction / length;
             foreach (Collider c in Candidates(layerMask, query))
             {
-                if (c.Cast(origin, dir, maxDistance, out float distance, out Vector3 normal, out int triangle))
+                if (c.Cast(origin, dir, maxDistance, out float distance, out Vector3 normal))
                 {
                     hits.Add(new RaycastHit
                     {
                         m_Point = origin + dir * distance,
                         m_Normal = normal,
                         m_Distance = distance,
-                        m_Triangle = triangle,
                         m_Collider = c
                     });
                 }

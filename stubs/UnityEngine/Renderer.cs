@@ -170,13 +170,9 @@ namespace UnityEngine
 
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; } = LineAlignment.View;
 
         public int positionCount
@@ -193,11 +189,6 @@ namespace UnityEngine
         public Vector3 GetPosition(int index)
         {
             return points[index];
-        }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
         }
 
         internal override Bounds WorldBounds()

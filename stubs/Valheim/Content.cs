@@ -170,11 +170,6 @@ public static class GameContent
         return Items.Find(i => i != null && i.name == name);
     }
 
-    public static GameObject GetNetPrefab(string name)
-    {
-        return NetPrefabs.Find(p => p != null && p.name == name);
-    }
-
     private static GameObject Child(Transform parent, string name, Vector3 localPosition)
     {
         GameObject go = new GameObject(name);

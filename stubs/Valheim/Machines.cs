@@ -36,8 +36,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     [NonSerialized]
     public Piece m_piece;
     [NonSerialized]
-    public bool m_inUse;
-    [NonSerialized]
     private byte[] m_lastData;
     [NonSerialized]
     private bool m_loading;
@@ -182,16 +180,6 @@ public class Container : MonoBehaviour, Interactable, Hoverable
     public string GetHoverName()
     {
         return m_name;
-    }
-
-    public bool IsInUse()
-    {
-        return m_inUse;
-    }
-
-    public void SetInUse(bool inUse)
-    {
-        m_inUse = inUse;
     }
 
     // The piece was destroyed: everything inside drops to the ground.

@@ -21,11 +21,6 @@ public class Character : MonoBehaviour
         }
     }
 
-    public bool IsPlayer()
-    {
-        return this is Player;
-    }
-
     public Vector3 GetEyePoint()
     {
         return m_eye != null ? m_eye.position : transform.position;
@@ -46,8 +41,6 @@ public class Humanoid : Character
     public Inventory m_inventory;
     [NonSerialized]
     public ItemDrop.ItemData m_rightItem;
-    [NonSerialized]
-    public ItemDrop.ItemData m_leftItem;
 
     protected override void Awake()
     {
@@ -63,11 +56,6 @@ public class Humanoid : Character
     public ItemDrop.ItemData GetRightItem()
     {
         return m_rightItem;
-    }
-
-    public ItemDrop.ItemData GetLeftItem()
-    {
-        return m_leftItem;
     }
 
     // Takes an equipable item from the inventory into the right hand.
@@ -97,21 +85,6 @@ public class Humanoid : Character
         {
             m_rightItem = null;
         }
-        if (m_leftItem == item)
-        {
-            m_leftItem = null;
-        }
-    }
-
-    public void UnequipAllItems()
-    {
-        UnequipItem(m_rightItem, false);
-        UnequipItem(m_leftItem, false);
-    }
-
-    public bool IsItemEquiped(ItemDrop.ItemData item)
-    {
-        return item != null && (m_rightItem == item || m_leftItem == item);
     }
 }
 
@@ -338,11 +311,6 @@ public class Player : Humanoid
     public Piece GetSelectedPiece()
     {
         return m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
-    }
-
-    public bool IsPlacementGhostVisible()
-    {
-        return m_placementGhost != null && m_placementGhost.activeSelf;
     }
 
     // Place mode: the ghost follows the crosshair; the wheel turns it, Attack places, Remove removes.

@@ -5,14 +5,12 @@ namespace Jotunn.Configs
     {
         public string Item;
         public int Amount;
-        public int AmountPerLevel;
         public bool Recover;
 
         public RequirementConfig(string item, int amount, int amountPerLevel, bool recover)
         {
             Item = item;
             Amount = amount;
-            AmountPerLevel = amountPerLevel;
             Recover = recover;
         }
     }

@@ -144,7 +144,6 @@ namespace Jotunn.Managers
                 {
                     m_resItem = drop,
                     m_amount = config.Amount,
-                    m_amountPerLevel = config.AmountPerLevel,
                     m_recover = config.Recover
                 });
             }

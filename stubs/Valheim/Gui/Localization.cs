@@ -24,12 +24,6 @@ public class Localization
         }
     }
 
-    // Stand-in only: gives a token its word.
-    public void AddWord(string key, string value)
-    {
-        m_translations[key] = value;
-    }
-
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0)

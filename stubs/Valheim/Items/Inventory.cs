@@ -32,11 +32,6 @@ public class Inventory
         return m_height;
     }
 
-    public string GetName()
-    {
-        return m_name;
-    }
-
     // Two stacks merge when they are the same item at the same quality and variant.
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b)
     {
@@ -280,11 +275,6 @@ public class Inventory
         return count;
     }
 
-    public bool HaveItem(string name)
-    {
-        return CountItems(name) > 0;
-    }
-
     public ItemDrop.ItemData GetItem(string name)
     {
         return m_inventory.Find(i => i.m_shared.m_name == name);
@@ -307,11 +297,6 @@ public class Inventory
         return m_inventory;
     }
 
-    public List<ItemDrop.ItemData> GetEquippedItems()
-    {
-        return m_inventory.FindAll(i => i.m_equipped);
-    }
-
     public int NrOfItems()
     {
         return m_inventory.Count;
@@ -330,11 +315,6 @@ public class Inventory
         return Mathf.Max(0, m_width * m_height - used);
     }
 
-    public bool HaveEmptySlot()
-    {
-        return GetEmptySlots() > 0;
-    }
-
     // First empty slot, row by row from the top, or from the bottom row up; (-1, -1) when full.
     public Vector2i FindEmptySlot(bool topFirst = true)
     {
@@ -350,16 +330,6 @@ public class Inventory
             }
         }
         return new Vector2i(-1, -1);
-    }
-
-    public float GetTotalWeight()
-    {
-        float weight = 0f;
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            weight += item.GetWeight();
-        }
-        return weight;
     }
 
     public void Changed()

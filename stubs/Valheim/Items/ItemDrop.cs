@@ -98,11 +98,6 @@ public class ItemDrop : MonoBehaviour
             return false;
         }
 
-        public float GetWeight()
-        {
-            return m_shared.m_weight * m_stack;
-        }
-
         public override string ToString()
         {
             return m_shared.m_name + " x" + m_stack + " at " + m_gridPos;
@@ -144,10 +139,7 @@ public class ItemDrop : MonoBehaviour
             public ItemType m_itemType = ItemType.Misc;
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
-            public float m_weight = 1f;
-            public bool m_teleportable = true;
             public float m_food;
-            public float m_maxDurability = 100f;
             public PieceTable m_buildPieces;
         }
     }

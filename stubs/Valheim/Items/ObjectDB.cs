@@ -61,18 +61,6 @@ public class ObjectDB : MonoBehaviour
         }
         return null;
     }
-
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        foreach (Recipe recipe in m_recipes)
-        {
-            if (recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-            {
-                return recipe;
-            }
-        }
-        return null;
-    }
 }
 
 public class Recipe : ScriptableObject
@@ -81,7 +69,5 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
-    public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }

@@ -21,26 +21,16 @@ public class Piece : MonoBehaviour
     public bool m_canRotate = true;
     public bool m_canBeRemoved = true;
     public bool m_repairPiece;
-    public bool m_groundPiece;
     public bool m_groundOnly;
-    public bool m_allowedInDungeons;
-    public bool m_targetNonPlayerBuilt = true;
-    public int m_comfort;
     public EffectList m_placeEffect = new EffectList();
 
     [NonSerialized]
     public ZNetView m_nview;
-    [NonSerialized]
-    public long m_creator;
 
     private void Awake()
     {
         s_allPieces.Add(this);
         m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.GetZDO() != null)
-        {
-            m_creator = m_nview.GetZDO().GetLong(CreatorKey, 0L);
-        }
     }
 
     private void OnDestroy()
@@ -52,35 +42,10 @@ public class Piece : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SetCreator(long uid)
     {
-        m_creator = uid;
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
         {
             m_nview.GetZDO().Set(CreatorKey, uid);
         }
-    }
-
-    public long GetCreator()
-    {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            return m_nview.GetZDO().GetLong(CreatorKey, m_creator);
-        }
-        return m_creator;
-    }
-
-    public bool IsPlacedByPlayer()
-    {
-        return GetCreator() != 0L;
-    }
-
-    public bool IsCreator()
-    {
-        return Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
-    }
-
-    public int GetComfort()
-    {
-        return m_comfort;
     }
 
     public enum PieceCategory
@@ -99,13 +64,7 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        public int GetAmount(int qualityLevel)
-        {
-            return qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
-        }
     }
 }
 
@@ -113,7 +72,6 @@ public class Piece : MonoBehaviour
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
     public bool m_canRemovePieces = true;
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
@@ -128,12 +86,6 @@ public class PieceTable : MonoBehaviour
             return null;
         }
         return m_pieces[m_selectedPiece].GetComponent<Piece>();
-    }
-
-    public GameObject GetSelectedPrefab()
-    {
-        Piece piece = GetSelectedPiece();
-        return piece != null ? piece.gameObject : null;
     }
 
     public void SetSelected(int index)
@@ -157,44 +109,12 @@ public class PieceTable : MonoBehaviour
         SetSelected(index);
         return true;
     }
-
-    public List<Piece> GetPiecesInCategory(Piece.PieceCategory category)
-    {
-        List<Piece> list = new List<Piece>();
-        foreach (GameObject prefab in m_pieces)
-        {
-            Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
-            if (piece != null && (category == Piece.PieceCategory.All || piece.m_category == category))
-            {
-                list.Add(piece);
-            }
-        }
-        return list;
-    }
-
-    public void NextPiece()
-    {
-        if (m_pieces.Count > 0)
-        {
-            SetSelected((m_selectedPiece + 1) % m_pieces.Count);
-        }
-    }
-
-    public void PrevPiece()
-    {
-        if (m_pieces.Count > 0)
-        {
-            SetSelected((m_selectedPiece + m_pieces.Count - 1) % m_pieces.Count);
-        }
-    }
 }
 
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
     public Sprite m_icon;
-    public float m_rangeBuild = 10f;
-    public float m_useDistance = 2f;
 
     public int GetLevel()
     {
@@ -205,7 +125,6 @@ public class CraftingStation : MonoBehaviour
 // Health of a built piece; destroying it runs m_onDestroyed and removes the object.
 public class WearNTear : MonoBehaviour
 {
-    public float m_health = 100f;
     public EffectList m_destroyedEffect = new EffectList();
 
     [NonSerialized]
@@ -222,15 +141,6 @@ public class WearNTear : MonoBehaviour
     public void Remove()
     {
         Destroy();
-    }
-
-    public void Damage(float amount)
-    {
-        m_health -= amount;
-        if (m_health <= 0f)
-        {
-            Destroy();
-        }
     }
 
     public void Destroy()
@@ -257,11 +167,6 @@ public class WearNTear : MonoBehaviour
 public class EffectList
 {
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public bool HasEffects()
-    {
-        return m_effectPrefabs != null && Array.Exists(m_effectPrefabs, e => e != null && e.m_enabled && e.m_prefab != null);
-    }
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {

@@ -99,15 +99,6 @@ public class ZDO
         return m_prefab;
     }
 
-    public void SetPrefab(int prefab)
-    {
-        if (m_prefab != prefab)
-        {
-            m_prefab = prefab;
-            DataRevision++;
-        }
-    }
-
     public Vector3 GetPosition()
     {
         return m_position;
@@ -203,11 +194,6 @@ public class ZDO
     public int GetInt(int hash, int defaultValue = 0)
     {
         return m_ints.TryGetValue(hash, out int value) ? value : defaultValue;
-    }
-
-    public long GetLong(string name, long defaultValue = 0L)
-    {
-        return GetLong(name.GetStableHashCode(), defaultValue);
     }
 
     public long GetLong(int hash, long defaultValue = 0L)
@@ -386,63 +372,6 @@ public class ZDO
 
     // ------------------------------------------------------------------ saving
 
-    // Writes the prefab, position, rotation and every value; the id and the owner are not part of it.
-    public void Serialize(ZPackage pkg)
-    {
-        pkg.Write(m_prefab);
-        pkg.Write(m_persistent);
-        pkg.Write(m_position);
-        pkg.Write(m_rotation);
-        pkg.Write(m_floats.Count);
-        foreach (KeyValuePair<int, float> pair in m_floats)
-        {
-            pkg.Write(pair.Key);
-            pkg.Write(pair.Value);
-        }
-        pkg.Write(m_ints.Count);
-        foreach (KeyValuePair<int, int> pair in m_ints)
-        {
-            pkg.Write(pair.Key);
-            pkg.Write(pair.Value);
-        }
-        pkg.Write(m_longs.Count);
-        foreach (KeyValuePair<int, long> pair in m_longs)
-        {
-            pkg.Write(pair.Key);
-            pkg.Write(pair.Value);
-        }
-        pkg.Write(m_strings.Count);
-        foreach (KeyValuePair<int, string> pair in m_strings)
-        {
-            pkg.Write(pair.Key);
-            pkg.Write(pair.Value);
-        }
-        pkg.Write(m_vec3.Count);
-        foreach (KeyValuePair<int, Vector3> pair in m_vec3)
-        {
-            pkg.Write(pair.Key);
-            pkg.Write(pair.Value);
-        }
-        pkg.Write(m_quats.Count);
-        foreach (KeyValuePair<int, Quaternion> pair in m_quats)
-        {
-            pkg.Write(pair.Key);
-            pkg.Write(pair.Value);
-        }
-        pkg.Write(m_zdoids.Count);
-        foreach (KeyValuePair<int, ZDOID> pair in m_zdoids)
-        {
-            pkg.Write(pair.Key);
-            pkg.Write(pair.Value);
-        }
-        pkg.Write(m_byteArrays.Count);
-        foreach (KeyValuePair<int, byte[]> pair in m_byteArrays)
-        {
-            pkg.Write(pair.Key);
-            pkg.Write(pair.Value ?? new byte[0]);
-        }
-    }
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Deserialize(ZPackage pkg)
     {
@@ -504,32 +433,15 @@ public class ZDO
 // The hashes of the value names the game's objects store in their ZDOs.
 public static class ZDOVars
 {
-    public static readonly int s_items = "items".GetStableHashCode();
-    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
-    public static readonly int s_inUse = "inUse".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_enabled = "enabled".GetStableHashCode();
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_queued = "queued".GetStableHashCode();
     public static readonly int s_accTime = "accTime".GetStableHashCode();
     public static readonly int s_bakeTimer = "bakeTimer".GetStableHashCode();
     public static readonly int s_startTime = "startTime".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawnTime".GetStableHashCode();
     public static readonly int s_spawnAmount = "spawnAmount".GetStableHashCode();
     public static readonly int s_spawnOre = "spawnOre".GetStableHashCode();
     public static readonly int s_lastTime = "lastTime".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_product = "product".GetStableHashCode();
     public static readonly int s_item0 = "item0".GetStableHashCode();
-    public static readonly int s_item1 = "item1".GetStableHashCode();
-    public static readonly int s_item2 = "item2".GetStableHashCode();
-    public static readonly int s_item3 = "item3".GetStableHashCode();
-    public static readonly int s_item4 = "item4".GetStableHashCode();
-    public static readonly int s_item5 = "item5".GetStableHashCode();
-    public static readonly int s_item6 = "item6".GetStableHashCode();
-    public static readonly int s_item7 = "item7".GetStableHashCode();
-    public static readonly int s_item8 = "item8".GetStableHashCode();
-    public static readonly int s_item9 = "item9".GetStableHashCode();
 }

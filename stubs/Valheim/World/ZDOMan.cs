@@ -120,61 +120,10 @@ public class ZDOMan
         return ZoneSystem.InActiveArea(ZoneSystem.GetZone(point), ZoneSystem.GetZone(reference));
     }
 
-    // Every ZDO of the world, sector by sector.
-    public List<ZDO> GetAllZDOs()
-    {
-        List<ZDO> all = new List<ZDO>();
-        foreach (List<ZDO> sector in m_objectsBySector)
-        {
-            if (sector != null)
-            {
-                all.AddRange(sector);
-            }
-        }
-        foreach (List<ZDO> sector in m_portalObjects.Values)
-        {
-            all.AddRange(sector);
-        }
-        return all;
-    }
-
     // Stand-in only: the ZDOs filed under one sector (null when it has none).
     public List<ZDO> GetSectorObjects(Vector2i sector)
     {
         return SectorList(sector, false);
-    }
-
-    // Stand-in only: the persistent ZDOs as a save, with their ids.
-    public byte[] SaveWorld()
-    {
-        ZPackage pkg = new ZPackage();
-        List<ZDO> all = GetAllZDOs().FindAll(z => z.m_persistent);
-        pkg.Write(s_nextUid);
-        pkg.Write(all.Count);
-        foreach (ZDO zdo in all)
-        {
-            pkg.Write(zdo.m_uid);
-            zdo.Serialize(pkg);
-        }
-        return pkg.GetArray();
-    }
-
-    // Stand-in only: adds the ZDOs of a save (Deserialize runs for each one; they have no owner).
-    public void LoadWorld(byte[] data)
-    {
-        ZPackage pkg = new ZPackage(data);
-        s_nextUid = Math.Max(s_nextUid, pkg.ReadUInt());
-        int count = pkg.ReadInt();
-        for (int i = 0; i < count; i++)
-        {
-            ZDOID uid = pkg.ReadZDOID();
-            ZDO zdo = new ZDO(uid, Vector3.zero);
-            zdo.Deserialize(pkg);
-            if (!m_objectsByID.ContainsKey(uid))
-            {
-                Add(zdo);
-            }
-        }
     }
 
     internal void Add(ZDO zdo)

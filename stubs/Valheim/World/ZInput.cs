@@ -28,9 +28,6 @@ public class ZInput
         { "Inventory", KeyCode.Tab }
     };
 
-    // Stand-in only: set by a test to read as a gamepad player.
-    public static bool m_gamepadActive;
-
     public static bool GetButton(string name)
     {
         return m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
@@ -39,11 +36,6 @@ public class ZInput
     public static bool GetButtonDown(string name)
     {
         return m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
-    }
-
-    public static bool GetButtonUp(string name)
-    {
-        return m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyUp(key);
     }
 
     public static bool GetKey(KeyCode key)
@@ -80,15 +72,5 @@ public class ZInput
     public static float GetMouseScrollWheel()
     {
         return Input.mouseScrollDelta.y;
-    }
-
-    public static Vector3 GetMousePosition()
-    {
-        return Input.mousePosition;
-    }
-
-    public static bool IsGamepadActive()
-    {
-        return m_gamepadActive;
     }
 }

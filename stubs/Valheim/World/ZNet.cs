@@ -78,24 +78,9 @@ public class ZNet : MonoBehaviour
         return m_dedicated;
     }
 
-    public long GetUID()
-    {
-        return ZDOMan.GetSessionID();
-    }
-
     public DateTime GetTime()
     {
         return Epoch.AddTicks((long)(m_netTime * TimeSpan.TicksPerSecond));
-    }
-
-    public List<ZNetPeer> GetPeers()
-    {
-        return new List<ZNetPeer>(m_peers);
-    }
-
-    public List<ZNetPeer> GetConnectedPeers()
-    {
-        return GetPeers();
     }
 
     public ZNetPeer GetPeer(long uid)
@@ -143,11 +128,5 @@ public class ZNet : MonoBehaviour
         }
         peer.m_refPos = refPos;
         return peer;
-    }
-
-    // Stand-in only: disconnects a player.
-    public void RemovePeer(long uid)
-    {
-        m_peers.RemoveAll(p => p.m_uid == uid);
     }
 }

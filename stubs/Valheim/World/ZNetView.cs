@@ -117,11 +117,6 @@ public class ZNetView : MonoBehaviour
         m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
     }
 
-    public void Unregister(string name)
-    {
-        m_functions.Remove(name.GetStableHashCode());
-    }
-
     // Runs the handler on the ZDO's owner (this peer when there is none).
     public void InvokeRPC(string method, params object[] parameters)
     {

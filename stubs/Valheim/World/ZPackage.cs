@@ -49,32 +49,15 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public string GetBase64()
-    {
-        return Convert.ToBase64String(GetArray());
-    }
-
     public int Size()
     {
         m_writer.Flush();
         return (int)m_stream.Length;
     }
 
-    public int GetPos()
-    {
-        return (int)m_stream.Position;
-    }
-
-    public void SetPos(int pos)
-    {
-        m_writer.Flush();
-        m_stream.Position = pos;
-    }
-
     // ------------------------------------------------------------------ writing
 
     public void Write(int data) { m_writer.Write(data); }
-    public void Write(uint data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
     public void Write(ulong data) { m_writer.Write(data); }
     public void Write(float data) { m_writer.Write(data); }
@@ -95,14 +78,6 @@ public class ZPackage
     {
         m_writer.Write(v2.x);
         m_writer.Write(v2.y);
-    }
-
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
     }
 
     public void Write(ZDOID id)
@@ -126,9 +101,7 @@ public class ZPackage
     // ------------------------------------------------------------------ reading
 
     public int ReadInt() { return m_reader.ReadInt32(); }
-    public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
-    public ulong ReadULong() { return m_reader.ReadUInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
     public double ReadDouble() { return m_reader.ReadDouble(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
@@ -142,13 +115,6 @@ public class ZPackage
         float y = m_reader.ReadSingle();
         float z = m_reader.ReadSingle();
         return new Vector3(x, y, z);
-    }
-
-    public Vector2i ReadVector2i()
-    {
-        int x = m_reader.ReadInt32();
-        int y = m_reader.ReadInt32();
-        return new Vector2i(x, y);
     }
 
     public Quaternion ReadQuaternion()
@@ -175,10 +141,5 @@ public class ZPackage
             throw new EndOfStreamException("byte array of " + length + " bytes runs past the package end");
         }
         return m_reader.ReadBytes(length);
-    }
-
-    public ZPackage ReadPackage()
-    {
-        return new ZPackage(ReadByteArray());
     }
 }

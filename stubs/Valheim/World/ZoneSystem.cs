@@ -31,11 +31,6 @@ public class ZoneSystem : MonoBehaviour
         return new Vector2i(x, y);
     }
 
-    public static Vector3 GetZonePos(Vector2i zone)
-    {
-        return new Vector3(zone.x * c_ZoneSize, 0f, zone.y * c_ZoneSize);
-    }
-
     // The active area of the zones around the given reference zone.
     public static bool InActiveArea(Vector2i zone, Vector2i refCenterZone)
     {
