@@ -44,6 +44,14 @@ internal static class Play
         Host.Step();
     }
 
+    // Aims and clicks, then waits out the pipe tool's guard against double clicks.
+    internal static void ClickAt(Vector3 target, int button = 0)
+    {
+        Aim(target);
+        Click(button);
+        Host.Run(0.25f);
+    }
+
     // Takes a tool and selects one of its pieces.
     internal static void Select(string tool, string piece)
     {

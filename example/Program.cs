@@ -42,10 +42,10 @@ internal static class Program
 
         // Pipes drawn with the link tool: click an output socket, then the input socket it leads to.
         Play.Select(Plugin.LinkToolName, Plugin.PipeToolName);
-        Link(fromA.transform.TransformPoint(new Vector3(-0.16f, 0.105f, 0f)));
-        Link(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, -0.182f)));
-        Link(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, 0.182f)));
-        Link(intoB.transform.TransformPoint(new Vector3(0.16f, 0.105f, 0f)));
+        Play.ClickAt(fromA.transform.TransformPoint(new Vector3(-0.16f, 0.105f, 0f)));
+        Play.ClickAt(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, -0.182f)));
+        Play.ClickAt(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, 0.182f)));
+        Play.ClickAt(intoB.transform.TransformPoint(new Vector3(0.16f, 0.105f, 0f)));
 
         // Use on the conveyor turns it on; it moves one of each stack every two seconds.
         Play.Aim(conveyor.transform.position + Vector3.up * 0.15f);
@@ -55,14 +55,6 @@ internal static class Program
         System.Console.WriteLine("Chest A: " + Contents(a));
         System.Console.WriteLine("Chest B: " + Contents(b));
         return 0;
-    }
-
-    // A click on a socket with the pipe tool, then a moment before the next.
-    private static void Link(Vector3 socket)
-    {
-        Play.Aim(socket);
-        Play.Click();
-        Host.Run(0.25f);
     }
 
     private static string Contents(Piece box)

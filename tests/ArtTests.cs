@@ -60,27 +60,19 @@ namespace RalroNix.Tests
             Assert.True(Vector3.Distance(conveyor.transform.position, placed.source.transform.position) < 0.01f);
 
             Play.Select(Plugin.LinkToolName, Plugin.PipeToolName);
-            ClickAt(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, 0.182f)));
+            Play.ClickAt(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, 0.182f)));
             Heard("Pipe_Output_Connection");
-            ClickAt(new Vector3(0.6f, 0.5f, 3.6f));
+            Play.ClickAt(new Vector3(0.6f, 0.5f, 3.6f));
             Heard("Pipe_Snap_Point");
-            ClickAt(new Vector3(0.6f, 0.5f, 3.6f), 1);
+            Play.ClickAt(new Vector3(0.6f, 0.5f, 3.6f), 1);
             Heard("Pipe_Snap_Point_Undo");
             Input.PressMouse(1);
             Host.Run(2.1f);
             Input.ReleaseMouse(1);
             Host.Step();
             Heard("Disconnect_Pipe_Socket");
-            ClickAt(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, -0.182f)));
+            Play.ClickAt(conveyor.transform.TransformPoint(new Vector3(0f, 0.1f, -0.182f)));
             Heard("Pipe_Input_Connection");
-        }
-
-        // Aims and clicks, then waits out the tool's guard against double clicks.
-        private static void ClickAt(Vector3 target, int button = 0)
-        {
-            Play.Aim(target);
-            Play.Click(button);
-            Host.Run(0.2f);
         }
 
         // The one sound played since the last check, from a "DRAROVIO_Sound" object.

@@ -44,12 +44,8 @@ namespace RalroNix.Tests
         {
             int before = PipeTool.Pipes.Count;
             Play.Select(Plugin.LinkToolName, Plugin.PipeToolName);
-            Play.Aim(output);
-            Play.Click();
-            Host.Run(0.25f);
-            Play.Aim(input);
-            Play.Click();
-            Host.Run(0.25f);
+            Play.ClickAt(output);
+            Play.ClickAt(input);
             Assert.Equal(before + 1, PipeTool.Pipes.Count);
         }
 

@@ -120,9 +120,7 @@ namespace RalroNix.Tests
             foreach (Vector3 target in new[] { from.transform.TransformPoint(new Vector3(0f, 0.1f, 0.182f)),
                          to.transform.TransformPoint(new Vector3(0f, 0.1f, -0.182f)) })
             {
-                Play.Aim(target);
-                Play.Click();
-                Host.Run(0.2f);
+                Play.ClickAt(target);
             }
             Pipe pipe = StoredPipe();
             Assert.Equal(2, pipe.ColorIndex);

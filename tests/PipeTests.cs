@@ -31,19 +31,11 @@ namespace RalroNix.Tests
             return piece.transform.TransformPoint(new Vector3(0f, 0.1f, -0.182f));
         }
 
-        // Aims and clicks, then waits out the tool's guard against double clicks.
-        private static void ClickAt(Vector3 target, int button = 0)
-        {
-            Play.Aim(target);
-            Play.Click(button);
-            Host.Run(0.2f);
-        }
-
         private static void Draw(params Vector3[] targets)
         {
             foreach (Vector3 target in targets)
             {
-                ClickAt(target);
+                Play.ClickAt(target);
             }
         }
 
@@ -125,7 +117,7 @@ namespace RalroNix.Tests
             Draw(Output(c[0]), Output(c[1]), Input(c[0]), Input(far));
             Assert.Empty(PipeZdos());
 
-            ClickAt(Input(c[1]));
+            Play.ClickAt(Input(c[1]));
             Assert.Single(PipeZdos());
         }
 
@@ -167,7 +159,7 @@ namespace RalroNix.Tests
             Vector3 undone = new Vector3(0.3f, 0.5f, 2.4f);
 
             Draw(Output(c[0]), kept, undone);
-            ClickAt(undone, 1);
+            Play.ClickAt(undone, 1);
             Draw(Input(c[1]));
             ZDO zdo = Assert.Single(PipeZdos());
             Assert.Equal(5, Stored(zdo).Points.Count);
@@ -264,8 +256,8 @@ namespace RalroNix.Tests
             ZDO adapterZdo = adapter.GetComponent<ZNetView>().GetZDO();
 
             Play.Select("Hammer", "wood_floor");
-            ClickAt(c[0].transform.position + Vector3.up * 0.1f, 2);
-            ClickAt(chest.transform.position + Vector3.up * 0.4f, 2);
+            Play.ClickAt(c[0].transform.position + Vector3.up * 0.1f, 2);
+            Play.ClickAt(chest.transform.position + Vector3.up * 0.4f, 2);
             Host.Run(2f);
             Assert.Single(PipeZdos());
             Assert.False(adapterZdo.IsValid());
@@ -279,12 +271,12 @@ namespace RalroNix.Tests
         {
             Boot.Start();
             Piece[] c = Start();
-            ClickAt(new Vector3(0f, 0.5f, 3f), 1);
+            Play.ClickAt(new Vector3(0f, 0.5f, 3f), 1);
             Assert.True(Hud.IsPieceSelectionVisible());
-            ClickAt(new Vector3(0f, 0.5f, 3f), 1);
+            Play.ClickAt(new Vector3(0f, 0.5f, 3f), 1);
 
             Draw(Output(c[0]));
-            ClickAt(new Vector3(0f, 0.5f, 3f), 1);
+            Play.ClickAt(new Vector3(0f, 0.5f, 3f), 1);
             Assert.False(Hud.IsPieceSelectionVisible());
         }
     }
