@@ -14,7 +14,6 @@ namespace BepInEx.Configuration
         }
 
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
 
         // Comment line written above the setting in the file, or null for none.
         public virtual string ToDescriptionString() => null;
@@ -51,8 +50,6 @@ namespace BepInEx.Configuration
             }
             return value;
         }
-
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
         public override string ToDescriptionString()
         {

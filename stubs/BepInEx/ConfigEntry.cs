@@ -8,7 +8,6 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public object DefaultValue { get; }
@@ -17,7 +16,6 @@ namespace BepInEx.Configuration
         private protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
             ConfigFile = file;
-            Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
             Description = description;
@@ -113,23 +111,18 @@ namespace BepInEx.Configuration
     {
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
             Description = description ?? string.Empty;
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
     public sealed class SettingChangedEventArgs : EventArgs
     {
-        public ConfigEntryBase ChangedSetting { get; }
-
         public SettingChangedEventArgs(ConfigEntryBase changedSetting)
         {
-            ChangedSetting = changedSetting;
         }
     }
 

@@ -42,7 +42,7 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        // Stand-in-only: one Play or PlayOneShot call.
+        // Stand-in-only: one Play call.
         public sealed class Playback
         {
             public AudioSource source;
@@ -51,7 +51,6 @@ namespace UnityEngine
             public float volume;
             public float pitch;
             public float time;
-            public bool oneShot;
         }
 
         // Stand-in-only: every sound played so far; the host may clear it.
@@ -84,35 +83,17 @@ namespace UnityEngine
                 return;
             }
             endTime = Time.time + clip.length / Math.Max(0.01f, Math.Abs(pitch));
-            Record(clip, volume, false);
+            Record(clip, volume);
         }
 
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
+        private void Record(AudioClip played, float v)
         {
-            if (clip != null)
-            {
-                Record(clip, volume * volumeScale, true);
-            }
-        }
-
-        public void Stop()
-        {
-            endTime = float.NegativeInfinity;
-        }
-
-        private void Record(AudioClip played, float v, bool oneShot)
-        {
-            Played.Add(new Playback { source = this, clip = played, position = transform.position, volume = v, pitch = pitch, time = Time.time, oneShot = oneShot });
+            Played.Add(new Playback { source = this, clip = played, position = transform.position, volume = v, pitch = pitch, time = Time.time });
         }
     }
 
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-
-        public float progress
-        {
-            get { return isDone ? 1f : 0f; }
-        }
     }
 }

@@ -10,7 +10,6 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 65f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
 
         private float aspectValue = -1f;
 

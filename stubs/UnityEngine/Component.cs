@@ -44,35 +44,9 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get { return owner.tag; }
-            set { owner.tag = value; }
-        }
-
-        public bool CompareTag(string value)
-        {
-            return owner.CompareTag(value);
-        }
-
         public T GetComponent<T>()
         {
             return owner.GetComponent<T>();
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return owner.GetComponent(type);
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            return owner.TryGetComponent(out component);
-        }
-
-        public T[] GetComponents<T>()
-        {
-            return owner.GetComponents<T>();
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
@@ -88,11 +62,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive = false)
         {
             return owner.GetComponentInParent<T>(includeInactive);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            return owner.GetComponentsInParent<T>(includeInactive);
         }
 
         internal override void DestroyNow()
@@ -230,16 +199,6 @@ namespace UnityEngine
         public void InvokeRepeating(string methodName, float time, float repeatRate)
         {
             calls.Add(new Host.Call(methodName, Time.time + time, repeatRate));
-        }
-
-        public void CancelInvoke()
-        {
-            calls.Clear();
-        }
-
-        public void CancelInvoke(string methodName)
-        {
-            calls.RemoveAll(c => c.Method == methodName);
         }
 
         public bool IsInvoking(string methodName)

@@ -1,6 +1,6 @@
-// Stand-in for Unity's immediate-mode GUI (GUI, GUIUtility, GUIStyle, GUIStyleState, GUIContent, GUISkin,
-// RectOffset, TextAnchor, FontStyle): written from the plug-in's calls. Nothing is drawn; what a frame's OnGUI
-// draws is kept in the stand-in-only lists GUI.Drawn and GUI.DrawnTextures for the host to read.
+// Stand-in for Unity's immediate-mode GUI (GUI, GUIUtility, GUIStyle, GUIStyleState, GUISkin,
+// RectOffset, TextAnchor, FontStyle): written from the plug-in's calls. Nothing is drawn; the labels a frame's
+// OnGUI draws are kept in the stand-in-only list GUI.Drawn for the host to read.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -29,13 +29,10 @@ namespace UnityEngine
     public static class GUI
     {
         private static readonly List<(Rect rect, string text)> labels = new List<(Rect rect, string text)>();
-        private static readonly List<(Rect rect, Texture texture)> textures = new List<(Rect rect, Texture texture)>();
         private static int drawnFrame = -1;
         private static GUISkin skinValue;
 
         public static Color color { get; set; } = Color.white;
-        public static int depth { get; set; }
-        public static bool enabled { get; set; } = true;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
         public static GUISkin skin
@@ -54,21 +51,6 @@ namespace UnityEngine
             }
         }
 
-        // Stand-in only: the textures drawn during the current frame.
-        public static List<(Rect rect, Texture texture)> DrawnTextures
-        {
-            get
-            {
-                Sync();
-                return textures;
-            }
-        }
-
-        public static void Label(Rect position, string text)
-        {
-            Label(position, text, skin.label);
-        }
-
         public static void Label(Rect position, string text, GUIStyle style)
         {
             Sync();
@@ -77,18 +59,15 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image)
         {
-            Sync();
-            textures.Add((position, image));
         }
 
-        // A new frame starts with empty lists.
+        // A new frame starts with an empty list.
         private static void Sync()
         {
             if (drawnFrame != Time.frameCount)
             {
                 drawnFrame = Time.frameCount;
                 labels.Clear();
-                textures.Clear();
             }
         }
     }
@@ -102,32 +81,6 @@ namespace UnityEngine
             Matrix4x4 turn = Matrix4x4.TRS(pivot, Quaternion.Euler(0f, 0f, angle), Vector3.one)
                 * Matrix4x4.TRS(-pivot, Quaternion.identity, Vector3.one);
             GUI.matrix = turn * GUI.matrix;
-        }
-    }
-
-    public class GUIContent
-    {
-        public string text;
-        public Texture image;
-        public string tooltip;
-
-        public GUIContent()
-        {
-            text = "";
-            tooltip = "";
-        }
-
-        public GUIContent(string text)
-        {
-            this.text = text;
-            tooltip = "";
-        }
-
-        public GUIContent(string text, Texture image)
-        {
-            this.text = text;
-            this.image = image;
-            tooltip = "";
         }
     }
 

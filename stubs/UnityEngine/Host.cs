@@ -1,6 +1,6 @@
 // Stand-in-only frame driver for the Unity stand-in: the host (example or test) calls Step to run one frame,
 // in this order: Time, due Invoke/InvokeRepeating calls, coroutines, Start, Update, LateUpdate, OnGUI, then
-// pending destroys. Time, Coroutine, WaitForSeconds and Debug live here too.
+// pending destroys. Time, Coroutine and Debug live here too.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -154,24 +154,9 @@ namespace UnityEngine
     {
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            Seconds = seconds;
-        }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        private float waitUntil;
         private Coroutine waitFor;
 
         internal Coroutine(IEnumerator routine)
@@ -186,7 +171,7 @@ namespace UnityEngine
 
         internal void Step()
         {
-            if (Time.time < waitUntil || (waitFor != null && !waitFor.Done))
+            if (waitFor != null && !waitFor.Done)
             {
                 return;
             }
@@ -216,11 +201,7 @@ namespace UnityEngine
                     stack.Push(nested);
                     continue;
                 }
-                if (current is WaitForSeconds wait)
-                {
-                    waitUntil = Time.time + wait.Seconds;
-                }
-                else if (current is Coroutine other)
+                if (current is Coroutine other)
                 {
                     waitFor = other;
                 }
@@ -234,11 +215,6 @@ namespace UnityEngine
         public static void LogWarning(object message)
         {
             System.Console.WriteLine("Warning: " + message);
-        }
-
-        public static void LogError(object message)
-        {
-            System.Console.WriteLine("Error: " + message);
         }
 
         public static void LogException(Exception exception)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Input and Cursor: written from the plug-in's calls. The host presses and releases keys
+// Stand-in for UnityEngine.Input: written from the plug-in's calls. The host presses and releases keys
 // and mouse buttons and moves the mouse through the stand-in-only Press/Release/PressMouse/ReleaseMouse/
 // SetMousePosition/SetScroll; a press or release shows as Down/Up during the next frame the host runs.
 using System.Collections.Generic;
@@ -32,11 +32,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key)
         {
             return Keys.TryGetValue(key, out KeyState state) && state.UpFrame == Time.frameCount;
-        }
-
-        public static bool GetMouseButton(int button)
-        {
-            return GetKey(MouseKey(button));
         }
 
         public static bool GetMouseButtonDown(int button)
@@ -111,10 +106,5 @@ namespace UnityEngine
         {
             return (KeyCode)((int)KeyCode.Mouse0 + button);
         }
-    }
-
-    public static class Cursor
-    {
-        public static bool visible { get; set; } = true;
     }
 }

@@ -24,22 +24,10 @@ namespace UnityEngine
             set { vertexData = Copy(value); }
         }
 
-        public Vector3[] normals
-        {
-            get { return (Vector3[])normalData.Clone(); }
-            set { normalData = Copy(value); }
-        }
-
         public Vector2[] uv
         {
             get { return (Vector2[])uvData.Clone(); }
             set { uvData = Copy(value); }
-        }
-
-        public Color[] colors
-        {
-            get { return (Color[])colorData.Clone(); }
-            set { colorData = Copy(value); }
         }
 
         // Every sub-mesh's triangles, one after the other.
@@ -183,24 +171,6 @@ namespace UnityEngine
                 sum[i] = sum[i].normalized;
             }
             normalData = sum;
-        }
-
-        // A copy for the instance getters (MeshFilter.mesh).
-        internal Mesh Duplicate(string newName)
-        {
-            Mesh copy = new Mesh();
-            copy.name = newName;
-            copy.vertexData = Copy(vertexData);
-            copy.normalData = Copy(normalData);
-            copy.uvData = Copy(uvData);
-            copy.colorData = Copy(colorData);
-            copy.subMeshes = new List<int[]>();
-            foreach (int[] s in subMeshes)
-            {
-                copy.subMeshes.Add(Copy(s));
-            }
-            copy.boundsData = boundsData;
-            return copy;
         }
 
         private static T[] Copy<T>(T[] source)

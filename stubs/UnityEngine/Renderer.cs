@@ -84,36 +84,6 @@ namespace UnityEngine
             instances.Add(copy);
             slots[slot] = copy;
         }
-
-        // The world box around what is drawn.
-        public Bounds bounds
-        {
-            get { return WorldBounds(); }
-        }
-
-        internal virtual Bounds WorldBounds()
-        {
-            MeshFilter filter = GetComponent<MeshFilter>();
-            if (filter == null || filter.sharedMesh == null)
-            {
-                return new Bounds(transform.position, Vector3.zero);
-            }
-            return Transformed(filter.sharedMesh.bounds, transform.localToWorldMatrix);
-        }
-
-        internal static Bounds Transformed(Bounds local, Matrix4x4 map)
-        {
-            Bounds world = new Bounds(map.MultiplyPoint3x4(local.center), Vector3.zero);
-            for (int i = 0; i < 8; i++)
-            {
-                Vector3 corner = local.center + new Vector3(
-                    (i & 1) == 0 ? -local.extents.x : local.extents.x,
-                    (i & 2) == 0 ? -local.extents.y : local.extents.y,
-                    (i & 4) == 0 ? -local.extents.z : local.extents.z);
-                world.Encapsulate(map.MultiplyPoint3x4(corner));
-            }
-            return world;
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -124,44 +94,11 @@ namespace UnityEngine
     {
         private Mesh meshValue;
 
-        [NonSerialized]
-        private Mesh instance;
-
         public Mesh sharedMesh
         {
             get { return meshValue; }
             set { meshValue = value; }
         }
-
-        // This filter's own copy of its mesh, made on first use.
-        public Mesh mesh
-        {
-            get
-            {
-                if (meshValue == null)
-                {
-                    meshValue = new Mesh();
-                    instance = meshValue;
-                }
-                else if (!ReferenceEquals(meshValue, instance))
-                {
-                    instance = meshValue.Duplicate(meshValue.name + " Instance");
-                    meshValue = instance;
-                }
-                return meshValue;
-            }
-            set
-            {
-                meshValue = value;
-                instance = value;
-            }
-        }
-    }
-
-    public enum LineAlignment
-    {
-        View,
-        TransformZ
     }
 
     public sealed class LineRenderer : Renderer
@@ -173,7 +110,6 @@ namespace UnityEngine
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public LineAlignment alignment { get; set; } = LineAlignment.View;
 
         public int positionCount
         {
@@ -189,21 +125,6 @@ namespace UnityEngine
         public Vector3 GetPosition(int index)
         {
             return points[index];
-        }
-
-        internal override Bounds WorldBounds()
-        {
-            if (points.Length == 0)
-            {
-                return new Bounds(transform.position, Vector3.zero);
-            }
-            Vector3 first = useWorldSpace ? points[0] : transform.TransformPoint(points[0]);
-            Bounds box = new Bounds(first, Vector3.zero);
-            foreach (Vector3 p in points)
-            {
-                box.Encapsulate(useWorldSpace ? p : transform.TransformPoint(p));
-            }
-            return box;
         }
     }
 }

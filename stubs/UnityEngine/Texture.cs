@@ -72,7 +72,6 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        private TextureFormat formatValue;
         private bool mipChain;
 
         private Texture2D()
@@ -86,13 +85,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             Allocate(width, height);
-            formatValue = textureFormat;
             this.mipChain = mipChain;
-        }
-
-        public TextureFormat format
-        {
-            get { return formatValue; }
         }
 
         public Color GetPixel(int x, int y)
@@ -224,14 +217,12 @@ namespace UnityEngine
     {
         private Texture2D textureValue;
         private Rect rectValue;
-        private Vector2 pivotValue;
         private float pixelsPerUnitValue;
 
         private Sprite()
         {
         }
 
-        // pivot is given relative to the rect (0..1), like Unity.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
             if (texture == null)
@@ -241,7 +232,6 @@ namespace UnityEngine
             Sprite sprite = new Sprite();
             sprite.textureValue = texture;
             sprite.rectValue = rect;
-            sprite.pivotValue = new Vector2(rect.width * pivot.x, rect.height * pivot.y);
             sprite.pixelsPerUnitValue = pixelsPerUnit;
             return sprite;
         }
@@ -251,35 +241,14 @@ namespace UnityEngine
             get { return textureValue; }
         }
 
-        public Rect rect
-        {
-            get { return rectValue; }
-        }
-
         public Rect textureRect
         {
             get { return rectValue; }
         }
 
-        // In pixels from the rect's bottom left.
-        public Vector2 pivot
-        {
-            get { return pivotValue; }
-        }
-
         public float pixelsPerUnit
         {
             get { return pixelsPerUnitValue; }
-        }
-
-        public Bounds bounds
-        {
-            get
-            {
-                Vector3 size = new Vector3(rectValue.width / pixelsPerUnitValue, rectValue.height / pixelsPerUnitValue, 0f);
-                Vector3 centre = new Vector3((rectValue.width * 0.5f - pivotValue.x) / pixelsPerUnitValue, (rectValue.height * 0.5f - pivotValue.y) / pixelsPerUnitValue, 0f);
-                return new Bounds(centre, size);
-            }
         }
     }
 }

@@ -165,11 +165,6 @@ public static class GameContent
         Holder = null;
     }
 
-    public static GameObject GetItem(string name)
-    {
-        return Items.Find(i => i != null && i.name == name);
-    }
-
     private static GameObject Child(Transform parent, string name, Vector3 localPosition)
     {
         GameObject go = new GameObject(name);

@@ -288,9 +288,6 @@ public class Smelter : MonoBehaviour
     public ZNetView m_nview;
     [NonSerialized]
     public bool m_haveRoof = true;
-    // Stand-in only: how many times UpdateSmoke ran (the smoke itself is not drawn).
-    [NonSerialized]
-    public int m_smokeUpdates;
 
     [Serializable]
     public class ItemConversion
@@ -587,7 +584,6 @@ public class Smelter : MonoBehaviour
 
     public void UpdateSmoke()
     {
-        m_smokeUpdates++;
     }
 
     public void RPC_AddOre(long sender, string name, bool effects)

@@ -118,15 +118,9 @@ public class Player : Humanoid
     public GameObject m_hovering;
     [NonSerialized]
     public long m_playerID;
-    // Stand-in only: what SetPlacementGhostValid was last told.
-    [NonSerialized]
-    public bool m_placementGhostValid;
     // Stand-in only: the prefab the ghost was made from.
     [NonSerialized]
     public GameObject m_placementGhostSource;
-    // Stand-in only: how often HandleRadialInput ran.
-    [NonSerialized]
-    public int m_radialInputCalls;
     [NonSerialized]
     private float m_lastUseInteract;
 
@@ -308,11 +302,6 @@ public class Player : Humanoid
         return m_buildPieces != null && piece != null && m_buildPieces.SetSelected(piece.gameObject);
     }
 
-    public Piece GetSelectedPiece()
-    {
-        return m_buildPieces != null ? m_buildPieces.GetSelectedPiece() : null;
-    }
-
     // Place mode: the ghost follows the crosshair; the wheel turns it, Attack places, Remove removes.
     private void UpdatePlacement(bool takeInput)
     {
@@ -350,11 +339,10 @@ public class Player : Humanoid
         }
     }
 
-    // The game's radial menu input; the stand-in counts the calls and opens nothing.
+    // The game's radial menu input; the stand-in opens nothing.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void HandleRadialInput()
     {
-        m_radialInputCalls++;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -440,7 +428,6 @@ public class Player : Humanoid
 
     public void SetPlacementGhostValid(bool valid)
     {
-        m_placementGhostValid = valid;
     }
 
     public bool HaveRequirements(Piece piece)

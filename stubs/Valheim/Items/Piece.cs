@@ -17,7 +17,6 @@ public class Piece : MonoBehaviour
     public PieceCategory m_category = PieceCategory.Misc;
     public bool m_enabled = true;
     public Requirement[] m_resources = new Requirement[0];
-    public CraftingStation m_craftingStation;
     public bool m_canRotate = true;
     public bool m_canBeRemoved = true;
     public bool m_repairPiece;
@@ -115,11 +114,6 @@ public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
     public Sprite m_icon;
-
-    public int GetLevel()
-    {
-        return 1;
-    }
 }
 
 // Health of a built piece; destroying it runs m_onDestroyed and removes the object.

@@ -78,10 +78,6 @@ public class ZDO
     public readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
     public readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
-    public ZDO()
-    {
-    }
-
     public ZDO(ZDOID uid, Vector3 position)
     {
         m_uid = uid;
@@ -102,17 +98,6 @@ public class ZDO
     public Vector3 GetPosition()
     {
         return m_position;
-    }
-
-    public void SetPosition(Vector3 pos)
-    {
-        if (m_position == pos)
-        {
-            return;
-        }
-        m_position = pos;
-        DataRevision++;
-        MoveTo(ZoneSystem.GetZone(pos));
     }
 
     private void MoveTo(Vector2i sector)
@@ -201,16 +186,6 @@ public class ZDO
         return m_longs.TryGetValue(hash, out long value) ? value : defaultValue;
     }
 
-    public bool GetBool(string name, bool defaultValue = false)
-    {
-        return GetBool(name.GetStableHashCode(), defaultValue);
-    }
-
-    public bool GetBool(int hash, bool defaultValue = false)
-    {
-        return m_ints.TryGetValue(hash, out int value) ? value != 0 : defaultValue;
-    }
-
     public string GetString(string name, string defaultValue = "")
     {
         return GetString(name.GetStableHashCode(), defaultValue);
@@ -229,16 +204,6 @@ public class ZDO
     public Vector3 GetVec3(int hash, Vector3 defaultValue)
     {
         return m_vec3.TryGetValue(hash, out Vector3 value) ? value : defaultValue;
-    }
-
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue)
-    {
-        return GetQuaternion(name.GetStableHashCode(), defaultValue);
-    }
-
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue)
-    {
-        return m_quats.TryGetValue(hash, out Quaternion value) ? value : defaultValue;
     }
 
     public ZDOID GetZDOID(string name)
@@ -293,17 +258,6 @@ public class ZDO
         Store(m_longs, hash, value);
     }
 
-    // A bool is kept as an int, 1 or 0.
-    public void Set(string name, bool value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    public void Set(int hash, bool value)
-    {
-        Store(m_ints, hash, value ? 1 : 0);
-    }
-
     public void Set(string name, string value)
     {
         Set(name.GetStableHashCode(), value);
@@ -322,16 +276,6 @@ public class ZDO
     public void Set(int hash, Vector3 value)
     {
         Store(m_vec3, hash, value);
-    }
-
-    public void Set(string name, Quaternion value)
-    {
-        Set(name.GetStableHashCode(), value);
-    }
-
-    public void Set(int hash, Quaternion value)
-    {
-        Store(m_quats, hash, value);
     }
 
     public void Set(string name, ZDOID value)

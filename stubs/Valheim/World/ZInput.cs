@@ -38,36 +38,6 @@ public class ZInput
         return m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
     }
 
-    public static bool GetKey(KeyCode key)
-    {
-        return Input.GetKey(key);
-    }
-
-    public static bool GetKeyDown(KeyCode key)
-    {
-        return Input.GetKeyDown(key);
-    }
-
-    public static bool GetKeyUp(KeyCode key)
-    {
-        return Input.GetKeyUp(key);
-    }
-
-    public static bool GetMouseButton(int button)
-    {
-        return Input.GetMouseButton(button);
-    }
-
-    public static bool GetMouseButtonDown(int button)
-    {
-        return Input.GetMouseButtonDown(button);
-    }
-
-    public static bool GetMouseButtonUp(int button)
-    {
-        return Input.GetMouseButtonUp(button);
-    }
-
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static float GetMouseScrollWheel()
     {

@@ -53,16 +53,6 @@ public class ZNetScene : MonoBehaviour
         }
     }
 
-    // Stand-in only: adds a network prefab after Awake.
-    public void AddPrefab(GameObject prefab)
-    {
-        if (!m_prefabs.Contains(prefab))
-        {
-            m_prefabs.Add(prefab);
-        }
-        m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-    }
-
     public GameObject GetPrefab(string name)
     {
         return GetPrefab(name.GetStableHashCode());

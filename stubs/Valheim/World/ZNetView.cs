@@ -1,6 +1,5 @@
 // Stand-in for Valheim's ZNetView: ties a live object to its ZDO, written from the plug-in's calls.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public class ZNetView : MonoBehaviour
@@ -16,8 +15,6 @@ public class ZNetView : MonoBehaviour
 
     [NonSerialized]
     public ZDO m_zdo;
-    [NonSerialized]
-    private Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
 
     public void Awake()
     {
@@ -71,11 +68,6 @@ public class ZNetView : MonoBehaviour
         return IsValid() && m_zdo.IsOwner();
     }
 
-    public bool HasOwner()
-    {
-        return IsValid() && m_zdo.HasOwner();
-    }
-
     public void ClaimOwnership()
     {
         if (IsValid() && !IsOwner())
@@ -99,56 +91,6 @@ public class ZNetView : MonoBehaviour
         else
         {
             Destroy(gameObject);
-        }
-    }
-
-    public void Register(string name, Action<long> f)
-    {
-        m_functions[name.GetStableHashCode()] = new RoutedMethod(f);
-    }
-
-    public void Register<T>(string name, Action<long, T> f)
-    {
-        m_functions[name.GetStableHashCode()] = new RoutedMethod<T>(f);
-    }
-
-    public void Register<T, U>(string name, Action<long, T, U> f)
-    {
-        m_functions[name.GetStableHashCode()] = new RoutedMethod<T, U>(f);
-    }
-
-    // Runs the handler on the ZDO's owner (this peer when there is none).
-    public void InvokeRPC(string method, params object[] parameters)
-    {
-        long owner = IsValid() && m_zdo.HasOwner() ? m_zdo.GetOwner() : ZDOMan.GetSessionID();
-        InvokeRPC(owner, method, parameters);
-    }
-
-    // Runs the handler as the target peer (every peer for ZRoutedRpc.Everybody), with this peer as sender;
-    // a peer that is not connected gets nothing.
-    public void InvokeRPC(long target, string method, params object[] parameters)
-    {
-        if (!IsValid())
-        {
-            return;
-        }
-        RoutedMethodBase handler;
-        if (!m_functions.TryGetValue(method.GetStableHashCode(), out handler))
-        {
-            return;
-        }
-        long sender = ZDOMan.GetSessionID();
-        foreach (long peer in ZRoutedRpc.Receivers(target))
-        {
-            object[] copy = ZRoutedRpc.Copy(parameters);
-            try
-            {
-                ZDOMan.RunAs(peer, delegate { handler.Invoke(sender, copy); });
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
         }
     }
 }

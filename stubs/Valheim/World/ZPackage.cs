@@ -1,5 +1,4 @@
 // Stand-in for Valheim's ZPackage: a binary message buffer, written from the plug-in's calls.
-using System;
 using System.IO;
 using System.Text;
 using UnityEngine;
@@ -19,14 +18,6 @@ public class ZPackage
     public ZPackage(byte[] data) : this()
     {
         Load(data);
-    }
-
-    public ZPackage(string base64String) : this()
-    {
-        if (!string.IsNullOrEmpty(base64String))
-        {
-            Load(Convert.FromBase64String(base64String));
-        }
     }
 
     public void Load(byte[] data)
@@ -49,22 +40,12 @@ public class ZPackage
         return m_stream.ToArray();
     }
 
-    public int Size()
-    {
-        m_writer.Flush();
-        return (int)m_stream.Length;
-    }
-
     // ------------------------------------------------------------------ writing
 
     public void Write(int data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
-    public void Write(ulong data) { m_writer.Write(data); }
     public void Write(float data) { m_writer.Write(data); }
-    public void Write(double data) { m_writer.Write(data); }
     public void Write(bool data) { m_writer.Write(data); }
-    public void Write(byte data) { m_writer.Write(data); }
-    public void Write(char data) { m_writer.Write(data); }
     public void Write(string data) { m_writer.Write(data ?? string.Empty); }
 
     public void Write(Vector3 v3)
@@ -72,12 +53,6 @@ public class ZPackage
         m_writer.Write(v3.x);
         m_writer.Write(v3.y);
         m_writer.Write(v3.z);
-    }
-
-    public void Write(Vector2i v2)
-    {
-        m_writer.Write(v2.x);
-        m_writer.Write(v2.y);
     }
 
     public void Write(ZDOID id)
@@ -93,20 +68,12 @@ public class ZPackage
         m_writer.Write(array);
     }
 
-    public void Write(ZPackage pkg)
-    {
-        Write(pkg != null ? pkg.GetArray() : new byte[0]);
-    }
-
     // ------------------------------------------------------------------ reading
 
     public int ReadInt() { return m_reader.ReadInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
-    public double ReadDouble() { return m_reader.ReadDouble(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
-    public byte ReadByte() { return m_reader.ReadByte(); }
-    public char ReadChar() { return m_reader.ReadChar(); }
     public string ReadString() { return m_reader.ReadString(); }
 
     public Vector3 ReadVector3()

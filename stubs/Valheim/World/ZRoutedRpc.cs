@@ -28,29 +28,14 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, Action<long> f)
-    {
-        m_functions.Add(name.GetStableHashCode(), new RoutedMethod(f));
-    }
-
     public void Register<T>(string name, Action<long, T> f)
     {
         m_functions.Add(name.GetStableHashCode(), new RoutedMethod<T>(f));
     }
 
-    public void Register<T, U>(string name, Action<long, T, U> f)
-    {
-        m_functions.Add(name.GetStableHashCode(), new RoutedMethod<T, U>(f));
-    }
-
     public long GetServerPeerID()
     {
         return ZNet.instance != null ? ZNet.instance.m_serverUID : ZDOMan.s_localSessionID;
-    }
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-    {
-        InvokeRoutedRPC(Everybody, methodName, parameters);
     }
 
     // Runs the handler at once for the target peer (every peer for Everybody): the sender is the peer running
@@ -133,21 +118,6 @@ public abstract class RoutedMethodBase
     public abstract void Invoke(long sender, object[] parameters);
 }
 
-public class RoutedMethod : RoutedMethodBase
-{
-    private readonly Action<long> m_action;
-
-    public RoutedMethod(Action<long> action)
-    {
-        m_action = action;
-    }
-
-    public override void Invoke(long sender, object[] parameters)
-    {
-        m_action(sender);
-    }
-}
-
 public class RoutedMethod<T> : RoutedMethodBase
 {
     private readonly Action<long, T> m_action;
@@ -160,20 +130,5 @@ public class RoutedMethod<T> : RoutedMethodBase
     public override void Invoke(long sender, object[] parameters)
     {
         m_action(sender, (T)parameters[0]);
-    }
-}
-
-public class RoutedMethod<T, U> : RoutedMethodBase
-{
-    private readonly Action<long, T, U> m_action;
-
-    public RoutedMethod(Action<long, T, U> action)
-    {
-        m_action = action;
-    }
-
-    public override void Invoke(long sender, object[] parameters)
-    {
-        m_action(sender, (T)parameters[0], (U)parameters[1]);
     }
 }

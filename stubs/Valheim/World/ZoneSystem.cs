@@ -37,15 +37,4 @@ public class ZoneSystem : MonoBehaviour
         int area = instance != null ? instance.m_activeArea : 2;
         return Mathf.Abs(zone.x - refCenterZone.x) <= area && Mathf.Abs(zone.y - refCenterZone.y) <= area;
     }
-
-    public bool IsZoneLoaded(Vector3 point)
-    {
-        return IsZoneLoaded(GetZone(point));
-    }
-
-    public bool IsZoneLoaded(Vector2i zone)
-    {
-        Vector3 reference = ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero;
-        return InActiveArea(zone, GetZone(reference));
-    }
 }
