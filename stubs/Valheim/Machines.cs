@@ -757,6 +757,7 @@ public class Smelter : MonoBehaviour
 }
 
 // Helpers for the producers: seconds since their last update, kept in the ZDO.
+// What the beehive and the sap extractor share: their clock, their level and taking what they hold.
 internal static class ProducerClock
 {
     internal static float SinceLastUpdate(ZDO zdo)
@@ -765,6 +766,42 @@ internal static class ProducerClock
         long last = zdo.GetLong(ZDOVars.s_lastTime, now.Ticks);
         zdo.Set(ZDOVars.s_lastTime, now.Ticks);
         return (float)Math.Max(0.0, (now - new DateTime(last)).TotalSeconds);
+    }
+
+    internal static void AddLevel(ZNetView nview, int amount, int max)
+    {
+        ZDO zdo = nview.GetZDO();
+        zdo.Set(ZDOVars.s_level, Mathf.Clamp(zdo.GetInt(ZDOVars.s_level, 0) + amount, 0, max));
+    }
+
+    // A tap drops what it holds at its spawn point; a hold does nothing.
+    internal static bool Take(Humanoid character, bool repeat, string name, ZNetView nview, ItemDrop item, Transform spawnPoint, EffectList effect)
+    {
+        if (repeat)
+        {
+            return false;
+        }
+        int level = nview.GetZDO().GetInt(ZDOVars.s_level, 0);
+        if (level <= 0)
+        {
+            character.Message(MessageHud.MessageType.Center, name + " has nothing to take");
+            return true;
+        }
+        nview.ClaimOwnership();
+        if (item != null)
+        {
+            Vector3 point = (spawnPoint != null ? spawnPoint : nview.transform).position;
+            effect.Create(point, Quaternion.identity);
+            ItemDrop.DropItem(item.m_itemData, level, point, Quaternion.identity);
+            nview.GetZDO().Set(ZDOVars.s_level, 0);
+        }
+        return true;
+    }
+
+    // "Beehive ( 2 / 4 )" over the use line.
+    internal static string HoverText(string name, string state)
+    {
+        return Localization.instance.Localize(name + " ( " + state + " )\n[<color=yellow><b>$KEY_Use</b></color>] Extract");
     }
 }
 
@@ -838,38 +875,13 @@ public class Beehive : MonoBehaviour, Interactable, Hoverable
 
     public void IncreseLevel(int i)
     {
-        int level = Mathf.Clamp(GetHoneyLevel() + i, 0, m_maxHoney);
-        m_nview.GetZDO().Set(ZDOVars.s_level, level);
+        ProducerClock.AddLevel(m_nview, i, m_maxHoney);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
-        if (repeat)
-        {
-            return false;
-        }
-        if (GetHoneyLevel() <= 0)
-        {
-            character.Message(MessageHud.MessageType.Center, m_name + " has nothing to take");
-            return true;
-        }
-        m_nview.ClaimOwnership();
-        RPC_Extract(0L);
-        return true;
-    }
-
-    public void RPC_Extract(long caller)
-    {
-        int level = GetHoneyLevel();
-        if (level <= 0 || m_honeyItem == null)
-        {
-            return;
-        }
-        Transform point = m_spawnPoint != null ? m_spawnPoint : transform;
-        m_spawnEffect.Create(point.position, Quaternion.identity);
-        ItemDrop.DropItem(m_honeyItem.m_itemData, level, point.position, Quaternion.identity);
-        m_nview.GetZDO().Set(ZDOVars.s_level, 0);
+        return ProducerClock.Take(character, repeat, m_name, m_nview, m_honeyItem, m_spawnPoint, m_spawnEffect);
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
@@ -877,7 +889,6 @@ public class Beehive : MonoBehaviour, Interactable, Hoverable
         return false;
     }
 
-    // "Beehive ( 2 / 4 )" over the use line.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
@@ -887,7 +898,7 @@ public class Beehive : MonoBehaviour, Interactable, Hoverable
         }
         int level = GetHoneyLevel();
         string state = !CheckBiome() ? "Wrong biome" : level > 0 ? level + " / " + m_maxHoney : "Empty";
-        return Localization.instance.Localize(m_name + " ( " + state + " )\n[<color=yellow><b>$KEY_Use</b></color>] Extract");
+        return ProducerClock.HoverText(m_name, state);
     }
 
     public string GetHoverName()
@@ -993,38 +1004,13 @@ public class SapCollector : MonoBehaviour, Interactable, Hoverable
 
     public void IncreseLevel(int i)
     {
-        int level = Mathf.Clamp(GetLevel() + i, 0, m_maxLevel);
-        m_nview.GetZDO().Set(ZDOVars.s_level, level);
+        ProducerClock.AddLevel(m_nview, i, m_maxLevel);
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
-        if (repeat)
-        {
-            return false;
-        }
-        if (GetLevel() <= 0)
-        {
-            character.Message(MessageHud.MessageType.Center, m_name + " has nothing to take");
-            return true;
-        }
-        m_nview.ClaimOwnership();
-        RPC_Extract(0L);
-        return true;
-    }
-
-    public void RPC_Extract(long caller)
-    {
-        int level = GetLevel();
-        if (level <= 0 || m_spawnItem == null)
-        {
-            return;
-        }
-        Transform point = m_spawnPoint != null ? m_spawnPoint : transform;
-        m_spawnEffect.Create(point.position, Quaternion.identity);
-        ItemDrop.DropItem(m_spawnItem.m_itemData, level, point.position, Quaternion.identity);
-        m_nview.GetZDO().Set(ZDOVars.s_level, 0);
+        return ProducerClock.Take(character, repeat, m_name, m_nview, m_spawnItem, m_spawnPoint, m_spawnEffect);
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
@@ -1032,7 +1018,6 @@ public class SapCollector : MonoBehaviour, Interactable, Hoverable
         return false;
     }
 
-    // "Sap extractor ( 3 / 10 )" over the use line.
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
@@ -1042,7 +1027,7 @@ public class SapCollector : MonoBehaviour, Interactable, Hoverable
         }
         int level = GetLevel();
         string state = !IsConnected() ? "Not connected" : level > 0 ? level + " / " + m_maxLevel : "Empty";
-        return Localization.instance.Localize(m_name + " ( " + state + " )\n[<color=yellow><b>$KEY_Use</b></color>] Extract");
+        return ProducerClock.HoverText(m_name, state);
     }
 
     public string GetHoverName()
