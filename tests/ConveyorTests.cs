@@ -113,6 +113,27 @@ namespace RalroNix.Tests
             Assert.Equal(2, ConveyorSwitch.StatusOf(Zdo(conveyor)));
         }
 
+        // J16: a switched-on conveyor waits for the server's pipe check, "Pipe cleanup start delay" after the
+        // world is ready; once `PipeServer.Resolved` it moves items.
+        [Fact]
+        public void ConveyorWaitsForThePipeCheck()
+        {
+            // As on the main menu before a world loads: no game, so the check starts over.
+            GameHost.Reset();
+            PipeServer.Tick();
+            Plugin plugin = Boot.Start();
+            plugin.Config.Bind("Advanced", "Pipe cleanup start delay", 4f).Value = 12f;
+            Piece[] line = Line("Wood:20");
+            Use(line[1]);
+            Ticks(4);
+            Assert.False(PipeServer.Resolved);
+            Assert.Equal(0, Count(line[2], "Wood"));
+
+            Ticks(3);
+            Assert.True(PipeServer.Resolved);
+            Assert.NotEqual(0, Count(line[2], "Wood"));
+        }
+
         // J18 with a furnace: ore goes in through an ore-role input adapter, coal through a fuel-role one, other
         // items stay; out of the output adapter only the output slots are taken.
         [Fact]

@@ -170,6 +170,45 @@ namespace RalroNix.Tests
             Assert.False(zdo.IsValid());
         }
 
+        // J12: with no draft, a right tap on a pipe's input end hides the pipe and draws it again from its output.
+        [Fact]
+        public void RightTapOnPipeEndRegrabsIt()
+        {
+            Boot.Start();
+            Piece[] c = Start();
+            Vector3 bend = new Vector3(-0.2f, 0.5f, 3f);
+            Piece other = Play.Build(Conveyor.PieceName, new Vector3(0.6f, 0.5f, 2.3f));
+            Play.Select(Plugin.LinkToolName, Plugin.PipeToolName);
+            Draw(Output(c[0]), bend, Input(c[1]));
+            ZDO old = Assert.Single(PipeZdos());
+
+            Play.ClickAt(Input(c[1]), 1);
+            Assert.False(PipeTool.Pipes.Single().Object.activeSelf);
+            Draw(Input(other));
+            Pipe pipe = Stored(Assert.Single(PipeZdos()));
+            Assert.False(old.IsValid());
+            Assert.Equal(Id(c[0]), pipe.OutId);
+            Assert.Equal(Id(other), pipe.InId);
+            Assert.Contains(pipe.Points, p => Near(p, bend + Vector3.up * 0.05f));
+        }
+
+        // J11: a bend too close to a crossed pipe leaves no room for a hop: the reason shows under the crosshair
+        // and the finish is refused with a message.
+        [Fact]
+        public void HopWithoutRoomSaysWhy()
+        {
+            Boot.Start();
+            Piece[] c = Start();
+            Draw(Output(c[0]), Input(c[1]), Output(c[1]), new Vector3(0f, 0.5f, 3.1f));
+
+            GUI.Drawn.Clear();
+            Play.Aim(Input(c[0]));
+            Assert.Contains(GUI.Drawn, d => d.text == "Not enough room to hop here");
+            Play.Click();
+            Assert.Single(PipeZdos());
+            Assert.Equal("The pipe has no room to pass over another pipe here", MessageHud.instance.m_shown.Last().Text);
+        }
+
         // J14: pulses are drawn along the pipe each frame while the tool is out, none with "Flow animation" off.
         [Fact]
         public void FlowPulsesRunAlongPipes()

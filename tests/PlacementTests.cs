@@ -107,6 +107,32 @@ namespace RalroNix.Tests
             Assert.Equal(AdapterRole.Ore, Zdo(onOre).GetInt(AdapterRole.Key, -1));
         }
 
+        // J7: the link is checked again at 5 s and at 15 s: an adapter whose box was carried off links to the box
+        // now standing in its place.
+        [Fact]
+        public void AdapterLinkIsCheckedAgainAtFiveAndFifteenSeconds()
+        {
+            Boot.Start();
+            Vector3 spot = new Vector3(0f, 0f, 3f);
+            Piece first = Play.Build("piece_chest_wood", spot);
+            ZDO adapter = Zdo(Play.Build(Conveyor.AdapterDualName, new Vector3(0f, 0.4f, 2.65f)));
+            Host.Run(1f);
+            Assert.Equal(Zdo(first).m_uid, adapter.GetZDOID("drarovio_host"));
+            Play.Stand(new Vector3(-2.5f, 0f, 3f));
+
+            first.transform.position += Vector3.right * 3f;
+            Piece second = Play.Build("piece_chest_wood", spot);
+            Host.Run(2.5f);
+            Assert.Equal(Zdo(first).m_uid, adapter.GetZDOID("drarovio_host"));
+            Host.Run(2f);
+            Assert.Equal(Zdo(second).m_uid, adapter.GetZDOID("drarovio_host"));
+
+            second.transform.position += Vector3.forward * 3f;
+            Piece third = Play.Build("piece_chest_wood", spot);
+            Host.Run(10f);
+            Assert.Equal(Zdo(third).m_uid, adapter.GetZDOID("drarovio_host"));
+        }
+
         // J8: with a conveyor in front of an adapter, the hammer's remove takes the adapter.
         [Fact]
         public void RemoveReachesAdapterBehindAPiece()
