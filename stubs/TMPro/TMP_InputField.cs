@@ -29,15 +29,11 @@ namespace TMPro
         [SerializeField]
         private string m_Text = "";
         [SerializeField]
-        private RectTransform m_TextViewport;
-        [SerializeField]
         private TMP_Text m_TextComponent;
         [SerializeField]
         private Graphic m_Placeholder;
         [SerializeField]
         private ContentType m_ContentType = ContentType.Standard;
-        [SerializeField]
-        private Color m_CaretColor = new Color(0.2f, 0.2f, 0.2f, 1f);
         [SerializeField]
         private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField]
@@ -86,11 +82,7 @@ namespace TMPro
             }
         }
 
-        public RectTransform textViewport
-        {
-            get { return m_TextViewport; }
-            set { m_TextViewport = value; }
-        }
+        public RectTransform textViewport { get; set; }
 
         public TMP_Text textComponent
         {
@@ -110,11 +102,7 @@ namespace TMPro
             set { m_ContentType = value; }
         }
 
-        public Color caretColor
-        {
-            get { return m_CaretColor; }
-            set { m_CaretColor = value; }
-        }
+        public Color caretColor { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
 
         // Stand-in only: the player types `input` in place of the field's text (an integer field takes digits and a
         // leading minus only), which tells onValueChanged. False when the field can't be typed in.

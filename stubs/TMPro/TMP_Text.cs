@@ -29,15 +29,9 @@ namespace TMPro
         [SerializeField]
         private float m_fontSize = 36f;
         [SerializeField]
-        private TextAlignmentOptions m_textAlignment = TextAlignmentOptions.MidlineLeft;
-        [SerializeField]
         private TMP_FontAsset m_fontAsset;
         [SerializeField]
         private Material m_sharedMaterial;
-        [SerializeField]
-        private bool m_enableWordWrapping = true;
-        [SerializeField]
-        private TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
         // The text's own copy of its material, made on first use of fontMaterial.
         [System.NonSerialized]
         private Material m_fontMaterial;
@@ -54,11 +48,7 @@ namespace TMPro
             set { m_fontSize = value; }
         }
 
-        public TextAlignmentOptions alignment
-        {
-            get { return m_textAlignment; }
-            set { m_textAlignment = value; }
-        }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.MidlineLeft;
 
         // A new font brings its material along.
         public TMP_FontAsset font
@@ -95,17 +85,9 @@ namespace TMPro
             }
         }
 
-        public bool enableWordWrapping
-        {
-            get { return m_enableWordWrapping; }
-            set { m_enableWordWrapping = value; }
-        }
+        public bool enableWordWrapping { get; set; } = true;
 
-        public TextOverflowModes overflowMode
-        {
-            get { return m_overflowMode; }
-            set { m_overflowMode = value; }
-        }
+        public TextOverflowModes overflowMode { get; set; } = TextOverflowModes.Overflow;
 
         // The size `value` would take unwrapped, estimated from its visible characters and the font size (there are
         // no glyph metrics here): half the size per character, 1.2 times the size per line.

@@ -92,13 +92,7 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        private Mesh meshValue;
-
-        public Mesh sharedMesh
-        {
-            get { return meshValue; }
-            set { meshValue = value; }
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public sealed class LineRenderer : Renderer

@@ -54,29 +54,10 @@ namespace UnityEngine.UI
             Filled
         }
 
-        [SerializeField]
-        private Sprite m_Sprite;
-        [SerializeField]
-        private Type m_Type = Type.Simple;
-        [SerializeField]
-        private float m_PixelsPerUnitMultiplier = 1f;
+        public Sprite sprite { get; set; }
 
-        public Sprite sprite
-        {
-            get { return m_Sprite; }
-            set { m_Sprite = value; }
-        }
+        public Type type { get; set; } = Type.Simple;
 
-        public Type type
-        {
-            get { return m_Type; }
-            set { m_Type = value; }
-        }
-
-        public float pixelsPerUnitMultiplier
-        {
-            get { return m_PixelsPerUnitMultiplier; }
-            set { m_PixelsPerUnitMultiplier = value; }
-        }
+        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 }

@@ -17,69 +17,20 @@ namespace UnityEngine.UI
             AutoHideAndExpandViewport
         }
 
-        [SerializeField]
-        private RectTransform m_Content;
-        [SerializeField]
-        private RectTransform m_Viewport;
-        [SerializeField]
-        private bool m_Horizontal = true;
-        [SerializeField]
-        private bool m_Vertical = true;
-        [SerializeField]
-        private MovementType m_MovementType = MovementType.Elastic;
-        [SerializeField]
-        private float m_ScrollSensitivity = 1f;
-        [SerializeField]
-        private Scrollbar m_VerticalScrollbar;
-        [SerializeField]
-        private ScrollbarVisibility m_VerticalScrollbarVisibility = ScrollbarVisibility.Permanent;
+        public RectTransform content { get; set; }
 
-        public RectTransform content
-        {
-            get { return m_Content; }
-            set { m_Content = value; }
-        }
+        public RectTransform viewport { get; set; }
 
-        public RectTransform viewport
-        {
-            get { return m_Viewport; }
-            set { m_Viewport = value; }
-        }
+        public bool horizontal { get; set; } = true;
 
-        public bool horizontal
-        {
-            get { return m_Horizontal; }
-            set { m_Horizontal = value; }
-        }
+        public bool vertical { get; set; } = true;
 
-        public bool vertical
-        {
-            get { return m_Vertical; }
-            set { m_Vertical = value; }
-        }
+        public MovementType movementType { get; set; } = MovementType.Elastic;
 
-        public MovementType movementType
-        {
-            get { return m_MovementType; }
-            set { m_MovementType = value; }
-        }
+        public float scrollSensitivity { get; set; } = 1f;
 
-        public float scrollSensitivity
-        {
-            get { return m_ScrollSensitivity; }
-            set { m_ScrollSensitivity = value; }
-        }
+        public Scrollbar verticalScrollbar { get; set; }
 
-        public Scrollbar verticalScrollbar
-        {
-            get { return m_VerticalScrollbar; }
-            set { m_VerticalScrollbar = value; }
-        }
-
-        public ScrollbarVisibility verticalScrollbarVisibility
-        {
-            get { return m_VerticalScrollbarVisibility; }
-            set { m_VerticalScrollbarVisibility = value; }
-        }
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; } = ScrollbarVisibility.Permanent;
     }
 }

@@ -30,43 +30,18 @@ namespace UnityEngine.UI
     // Anything the player can press or pick; the tint colours and navigation are kept, not drawn.
     public class Selectable : MonoBehaviour
     {
-        [SerializeField]
-        private bool m_Interactable = true;
-        [SerializeField]
-        private Graphic m_TargetGraphic;
-        [SerializeField]
-        private Navigation m_Navigation = new Navigation { mode = Navigation.Mode.Automatic };
-        [SerializeField]
-        private ColorBlock m_Colors = new ColorBlock
+        public bool interactable { get; set; } = true;
+
+        public Graphic targetGraphic { get; set; }
+
+        public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
+
+        public ColorBlock colors { get; set; } = new ColorBlock
         {
             normalColor = Color.white,
             pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
             selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f)
         };
-
-        public bool interactable
-        {
-            get { return m_Interactable; }
-            set { m_Interactable = value; }
-        }
-
-        public Graphic targetGraphic
-        {
-            get { return m_TargetGraphic; }
-            set { m_TargetGraphic = value; }
-        }
-
-        public Navigation navigation
-        {
-            get { return m_Navigation; }
-            set { m_Navigation = value; }
-        }
-
-        public ColorBlock colors
-        {
-            get { return m_Colors; }
-            set { m_Colors = value; }
-        }
     }
 
     public class Button : Selectable
@@ -108,21 +83,8 @@ namespace UnityEngine.UI
             TopToBottom
         }
 
-        [SerializeField]
-        private Direction m_Direction = Direction.LeftToRight;
-        [SerializeField]
-        private RectTransform m_HandleRect;
+        public Direction direction { get; set; } = Direction.LeftToRight;
 
-        public Direction direction
-        {
-            get { return m_Direction; }
-            set { m_Direction = value; }
-        }
-
-        public RectTransform handleRect
-        {
-            get { return m_HandleRect; }
-            set { m_HandleRect = value; }
-        }
+        public RectTransform handleRect { get; set; }
     }
 }
