@@ -183,7 +183,7 @@ namespace RalroNix.Tests
             Host.Run(2f);
             Assert.False(IsOn(box));
 
-            Play.Tap(KeyCode.Escape);
+            Play.Tap(KeyCode.Tab);
             Assert.EndsWith("More options available: hold [<color=yellow><b>E</b></color>]", HoverText());
 
             // The hammer's remove: the ore and coal lie on the ground.
@@ -228,13 +228,13 @@ namespace RalroNix.Tests
             Put("CopperOre", 2);
             Put("Coal", 6);
             Switch();
-            Play.Tap(KeyCode.Escape);
+            Play.Tap(KeyCode.Tab);
             Vector3 millSpot = Spot + Vector3.right * 4f;
             Play.Stand(Vector3.zero);
             Play.Build("windmill", millSpot);
             Open(millSpot);
             Put("Barley", 5);
-            Play.Tap(KeyCode.Escape);
+            Play.Tap(KeyCode.Tab);
             Play.Stand(Vector3.zero);
             Play.Build("piece_beehive", Spot + Vector3.left * 3f);
             Host.Run(3f);
@@ -245,9 +245,9 @@ namespace RalroNix.Tests
             Assert.Equal("Copper 2", Slot(furnace, 0, 1));
             Assert.Equal("", Slot(furnace, 1, 0));
             Assert.Equal("Coal 2", Slot(furnace, 0, 0));
-            Play.Tap(KeyCode.Escape);
+            Play.Tap(KeyCode.Tab);
             Assert.Equal("Barley flour 1", Slot(Open(millSpot), 0, 1));
-            Play.Tap(KeyCode.Escape);
+            Play.Tap(KeyCode.Tab);
             Assert.Equal("Honey 1", Slot(Open(Spot + Vector3.left * 3f), 0, 1));
         }
 
@@ -260,7 +260,7 @@ namespace RalroNix.Tests
             Put("Ice", 2);
             Assert.Equal("Ice 2", Slot(frost, 1, 0));
             Switch();
-            Play.Tap(KeyCode.Escape);
+            Play.Tap(KeyCode.Tab);
             Vector3 kilnSpot = Spot + Vector3.left * 3f;
             Play.Stand(Vector3.zero);
             Play.Build("charcoal_kiln", kilnSpot);
@@ -286,14 +286,14 @@ namespace RalroNix.Tests
             Put("CopperOre", 3);
             Put("Coal", 2);
             Switch();
-            Play.Tap(KeyCode.Escape);
+            Play.Tap(KeyCode.Tab);
             Vector3 offSpot = Spot + Vector3.right * 3f;
             Play.Stand(Vector3.zero);
             Play.Build("smelter", offSpot);
             Open(offSpot);
             Put("CopperOre", 3);
             Put("Coal", 2);
-            Play.Tap(KeyCode.Escape);
+            Play.Tap(KeyCode.Tab);
             Vector3 root = new Vector3(-3f, 0f, 4f);
             Object.Instantiate(ZNetScene.instance.GetPrefab(GameContent.RootPrefabName), root, Quaternion.identity);
             Play.Stand(Vector3.zero);
@@ -307,9 +307,9 @@ namespace RalroNix.Tests
             Assert.Equal("Copper 1", Slot(furnace, 0, 1));
             Assert.False(IsOn(furnace));
             Assert.True(Resume(furnace));
-            Play.Tap(KeyCode.Escape);
+            Play.Tap(KeyCode.Tab);
             Assert.Equal("", Slot(Open(offSpot), 0, 1));
-            Play.Tap(KeyCode.Escape);
+            Play.Tap(KeyCode.Tab);
             Assert.Equal("Sap 2", Slot(Open(root + Vector3.right * 1.2f), 0, 1));
         }
     }

@@ -179,7 +179,8 @@ namespace RalroNix.Tests
         }
 
         // J31: search, add an item with a minimum and a group, apply; copy and paste; twelve entries at most, no
-        // duplicate; Discard, Escape and walking away save nothing; the game takes no input while it is open.
+        // duplicate; Discard, Escape and walking away save nothing; the game takes no input while it is open, and Escape
+        // shuts the window, not opening the pause menu.
         [Fact]
         public void FilterWindowSavesWhatIsApplied()
         {
@@ -227,6 +228,10 @@ namespace RalroNix.Tests
             Add("Fuel", "Fuel");
             Play.Tap(KeyCode.Escape);
             Assert.False(ConveyorFilterWindow.IsOpen);
+            Assert.False(Menu.IsVisible());
+            Play.Tap(KeyCode.Escape);
+            Assert.True(Menu.IsVisible());
+            Play.Tap(KeyCode.Escape);
             OpenFilter(first);
             Add("Fuel", "Fuel");
             Play.Stand(new Vector3(0f, 0f, -5f));

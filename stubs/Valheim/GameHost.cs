@@ -38,6 +38,7 @@ public static class GameHost
         gui.AddComponent<MessageHud>();
         gui.AddComponent<Hud>();
         gui.AddComponent<InventoryGui>();
+        gui.AddComponent<Menu>();
 
         Game = new GameObject("_Game").AddComponent<Game>();
 
@@ -115,6 +116,7 @@ public static class GameHost
         MessageHud.instance = null;
         Hud.instance = null;
         InventoryGui.instance = null;
+        Menu.instance = null;
         GameCamera.instance = null;
         Jotunn.Managers.PrefabManager.Reset();
         Jotunn.Managers.ItemManager.Instance.Clear();
