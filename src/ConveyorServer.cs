@@ -15,6 +15,7 @@ namespace RalroNix
         private const string RpcResult = "DRAROVIO_ApplyResult";
         private const int OpGive = 1;   // add items to the destination
         private const int OpTake = 2;   // remove items from the source
+        private const int OpUndo = 3;   // take back from anywhere in the destination what a give put there
 
         internal static int ItemsPerSlot = 1;  // items a conveyor moves from each stack per tick
         internal static float StartupDelay = 2f;
@@ -599,10 +600,10 @@ namespace RalroNix
             return a.m_crafterID == b.m_crafterID && Mathf.Abs(a.m_durability - b.m_durability) < 0.5f;
         }
 
-        private static int Remove(Box box, Inventory inventory, ItemDrop.ItemData wanted, int amount)
+        private static int Remove(Box box, Inventory inventory, ItemDrop.ItemData wanted, int amount, bool anywhere = false)
         {
             int taken = 0;
-            foreach (ItemDrop.ItemData item in Extractable(box, inventory))
+            foreach (ItemDrop.ItemData item in anywhere ? new List<ItemDrop.ItemData>(inventory.GetAllItems()) : Extractable(box, inventory))
             {
                 if (taken >= amount)
                 {
@@ -1195,9 +1196,14 @@ namespace RalroNix
                         Finish(conveyor);
                         return;
                     }
-                    Send(transfer.Destination, OpTake, back, delegate (Reply undo)
+                    Send(transfer.Destination, OpUndo, back, delegate (Reply undo)
                     {
-                        if (undo.Values == null)
+                        int kept = 0;
+                        for (int i = 0; i < back.Count; i++)
+                        {
+                            kept += back[i].m_stack - (undo.Values != null && i < undo.Values.Length ? undo.Values[i] : 0);
+                        }
+                        if (kept > 0)
                         {
                             Plugin.Log.LogWarning("Conveyor " + conveyor + ": could not take back "
                                 + Summary(back) + " from " + transfer.Destination);
@@ -1543,7 +1549,7 @@ namespace RalroNix
             {
                 done[i] = op == OpGive
                     ? Insert(box, inventory, cargo[i], cargo[i].m_stack)
-                    : Remove(box, inventory, cargo[i], cargo[i].m_stack);
+                    : Remove(box, inventory, cargo[i], cargo[i].m_stack, op == OpUndo);
                 changed |= done[i] > 0;
             }
             if (changed && live == null)

@@ -221,10 +221,12 @@ namespace RalroNix
                 if (c.transform.IsChildOf(transform))
                     continue;
                 Piece host = c.GetComponentInParent<Piece>();
-                if (host == null || !SocketPreview.IsHost(host.gameObject.name))
+                if (host == null || c.isTrigger || !SocketPreview.IsHost(host.gameObject.name))
                     continue;
 
-                float gap = Vector3.Distance(c.ClosestPoint(transform.position), transform.position);
+                MeshCollider mesh = c as MeshCollider;
+                Vector3 surface = mesh != null && !mesh.convex ? c.bounds.ClosestPoint(transform.position) : c.ClosestPoint(transform.position);
+                float gap = Vector3.Distance(surface, transform.position);
                 if (gap < bestGap)
                 {
                     bestGap = gap;
@@ -301,6 +303,7 @@ namespace RalroNix
                 return;
 
             AdapterLink.Link(zdo, onTop.GetZDO());
+            AssignRole(zdo, onTop.GetComponent<Piece>());
             Plugin.Log.LogInfo("Adapter " + zdo.m_uid + " was linked to " + host.m_uid + " but sits on " + onTop.gameObject.name + " " + onTop.GetZDO().m_uid + ", re-linked");
         }
     }

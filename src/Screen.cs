@@ -149,6 +149,9 @@ namespace RalroNix
             }
             if (container == null)
             {
+                entries.Clear();
+                used = 0;
+                signature = int.MinValue;
                 return;
             }
 

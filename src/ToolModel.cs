@@ -196,11 +196,13 @@ namespace RalroNix
             Texture2D icon = new Texture2D(2, 2, TextureFormat.RGBA32, false);
             if (!PipeTool.TryLoadPng(icon, png))
             {
+                UnityEngine.Object.Destroy(icon);
                 return null;
             }
             int w = icon.width;
             int h = icon.height;
             Color32[] pixels = icon.GetPixels32();
+            UnityEngine.Object.Destroy(icon);
             bool[] mask = new bool[w * h];
 
             // Principal axis from the second moments of the opaque pixels.

@@ -120,7 +120,7 @@ namespace RalroNix
             }
             List<ZDO> list = new List<ZDO>();
             extra[name] = list;
-            targets[name.GetStableHashCode()] = list;
+            Add(name, list, true);
             dirty = true;
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -8,7 +9,8 @@ namespace RalroNix.Tests
 {
     public class ArtTests
     {
-        // J35: placed belt pieces wear the generated art, the link tool is gray, the six pieces get rendered icons.
+        // J35: placed belt pieces wear the generated art, the link tool is gray, the six pieces get rendered icons;
+        // a strip wider than the atlas is scaled down into it.
         [Fact]
         public void PiecesWearGeneratedArtToolIsGrayIconsAreRendered()
         {
@@ -45,6 +47,15 @@ namespace RalroNix.Tests
             string[] names = { Conveyor.PieceName, Conveyor.SplitterName, Conveyor.CombinerName, Conveyor.AdapterDualName, Conveyor.AdapterInName, Conveyor.AdapterOutName };
             Assert.Equal(names, RenderManager.Instance.Rendered.Skip(RenderManager.Instance.Rendered.Count - 6).Select(r => r.Target.name));
             Assert.All(names, n => Assert.Equal(128, PieceManager.Instance.GetPiece(n).PiecePrefab.GetComponent<Piece>().m_icon.texture.width));
+
+            // A long thin strip is packed inside the atlas too.
+            Mesh strip = new Mesh { name = "strip", vertices = new Vector3[4] };
+            UvPack.Begin("strip");
+            UvPack.Add(0, 4);
+            List<Vector2> uvs = new List<Vector2> { new Vector2(0f, 0f), new Vector2(1.5f, 0f), new Vector2(1.5f, 0.01f), new Vector2(0f, 0.01f) };
+            UvPack.Track(strip, uvs, new List<int> { 0, 1, 2, 0, 2, 3 });
+            UvPack.Finish();
+            Assert.All(strip.uv, uv => Assert.InRange(uv.x, 0f, 1f));
         }
 
         // J36: placing a conveyor, starting a pipe at its output and input, a bend, an undo and a disconnect each sound.

@@ -85,6 +85,20 @@ namespace RalroNix.Tests
             Host.Run(1f);
         }
 
+        // The host takes the box while the next request to its owner peer is on its way, so the peer refuses it.
+        private static void LoseOnNextRequest(Piece box)
+        {
+            ZRoutedRpc rpc = ZRoutedRpc.instance;
+            int apply = "DRAROVIO_Apply".GetStableHashCode();
+            RoutedMethodBase handler = rpc.m_functions[apply];
+            rpc.m_functions[apply] = new RoutedMethod<ZPackage>((sender, pkg) =>
+            {
+                rpc.m_functions[apply] = handler;
+                Zdo(box).SetOwner(ZNet.instance.m_serverUID);
+                handler.Invoke(sender, new object[] { pkg });
+            });
+        }
+
         // J18: switched on, the conveyor moves one of each stack a tick (two with "Items per slot per move" 2)
         // until chest A is empty; its status is 1 while moving and 2 once A is empty.
         [Fact]
@@ -135,7 +149,8 @@ namespace RalroNix.Tests
         }
 
         // J18 with a furnace: ore goes in through an ore-role input adapter, coal through a fuel-role one, other
-        // items stay; out of the output adapter only the output slots are taken.
+        // items stay; out of the output adapter only the output slots are taken. Ore that the source fails to give is
+        // taken back out of the furnace's input slot.
         [Fact]
         public void FurnaceTakesByRoleAndGivesOnlyItsOutput()
         {
@@ -175,6 +190,15 @@ namespace RalroNix.Tests
             Assert.Equal(3, Count(e, "Copper"));
             Assert.Equal(1, Items(e).NrOfItems());
             Assert.Equal(new[] { 4, 4 }, new[] { Count(furnace, "CopperOre"), Count(furnace, "Coal") });
+
+            // Chest A's owner fails to give the ore that the furnace took in: the furnace gives it back.
+            Items(a).AddItem(GameHost.MakeItem("CopperOre", 2));
+            ZNet.instance.AddPeer(2L, At(a, Vector3.zero));
+            ZDOMan.RunAs(2L, () => a.GetComponent<ZNetView>().ClaimOwnership());
+            LoseOnNextRequest(a);
+            Ticks(1);
+            Assert.Contains("source " + Zdo(a).m_uid + " error reply", Boot.Output.ToString());
+            Assert.Equal(new[] { 2, 4 }, new[] { Count(a, "CopperOre"), Count(furnace, "CopperOre") });
         }
 
         // J19: a splitter sends a conveyor's items to its two chests in turn; a combiner brings two chests into
@@ -233,15 +257,7 @@ namespace RalroNix.Tests
             Assert.Equal(Peer, Zdo(b).GetOwner());
 
             // The host takes the chest while the next request is on its way, so the peer no longer owns it.
-            ZRoutedRpc rpc = ZRoutedRpc.instance;
-            int apply = "DRAROVIO_Apply".GetStableHashCode();
-            RoutedMethodBase handler = rpc.m_functions[apply];
-            rpc.m_functions[apply] = new RoutedMethod<ZPackage>((sender, pkg) =>
-            {
-                rpc.m_functions[apply] = handler;
-                Zdo(b).SetOwner(ZNet.instance.m_serverUID);
-                handler.Invoke(sender, new object[] { pkg });
-            });
+            LoseOnNextRequest(b);
             Ticks(1);
             Assert.Equal(2, Count(b, "Wood"));
             Assert.Contains("move of Wood failed", Boot.Output.ToString());

@@ -277,7 +277,7 @@ namespace RalroNix.Tests
         }
 
         // While away a furnace stops at the end of its fuel, marked to resume; one switched off makes nothing;
-        // a sap extractor drains its unloaded root.
+        // a sap extractor drains its unloaded root, and makes nothing once the root is gone.
         [Fact]
         public void CatchUpStopsForFuelAndDrainsRoots()
         {
@@ -295,9 +295,9 @@ namespace RalroNix.Tests
             Put("Coal", 2);
             Play.Tap(KeyCode.Tab);
             Vector3 root = new Vector3(-3f, 0f, 4f);
-            Object.Instantiate(ZNetScene.instance.GetPrefab(GameContent.RootPrefabName), root, Quaternion.identity);
+            ZDO rootZdo = Object.Instantiate(ZNetScene.instance.GetPrefab(GameContent.RootPrefabName), root, Quaternion.identity).GetComponent<ZNetView>().GetZDO();
             Play.Stand(Vector3.zero);
-            Play.Build("piece_sapcollector", root + Vector3.right * 1.2f);
+            ZDO sap = Play.Build("piece_sapcollector", root + Vector3.right * 1.2f).GetComponent<ZNetView>().GetZDO();
             Host.Run(3f);
 
             // The root is looked up on the pass after the first.
@@ -310,6 +310,12 @@ namespace RalroNix.Tests
             Play.Tap(KeyCode.Tab);
             Assert.Equal("", Slot(Open(offSpot), 0, 1));
             Play.Tap(KeyCode.Tab);
+            Assert.Equal("Sap 2", Slot(Open(root + Vector3.right * 1.2f), 0, 1));
+
+            // With its root gone, the sap extractor makes no more.
+            Play.Tap(KeyCode.Tab);
+            ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(rootZdo).gameObject);
+            Away(new[] { sap }, 125.0, 6f);
             Assert.Equal("Sap 2", Slot(Open(root + Vector3.right * 1.2f), 0, 1));
         }
     }

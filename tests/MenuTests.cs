@@ -28,6 +28,7 @@ namespace RalroNix.Tests
             Input.Press(KeyCode.E);
             Host.Run(0.5f);
             string[] names = Hud.instance.m_radialMenu.Active ? RadialNames() : new string[0];
+            Assert.Equal(names.Length > 0, Hud.instance.m_radialMenu.GetComponentInChildren<RustRingDriver>() != null);
             Input.SetMousePosition(Centre + towards * 200f);
             Host.Step();
             Input.Release(KeyCode.E);
@@ -135,7 +136,8 @@ namespace RalroNix.Tests
             Assert.Equal(4, StoredPipe().ColorIndex);
         }
 
-        // J29: hold Use on a conveyor: "Turn on" switches it on, "Change item filters" opens the filter window.
+        // J29: hold Use on a conveyor: "Turn on" switches it on, "Change item filters" opens the filter window; the
+        // menu opened again just after one that shut at once still wears the ring.
         [Fact]
         public void HoldUseOnConveyorOpensItsMenu()
         {
@@ -149,6 +151,14 @@ namespace RalroNix.Tests
             Assert.NotEqual(was, ConveyorSwitch.IsOn(belt));
             Assert.False(Hud.instance.m_radialMenu.Active);
 
+            // Let go as soon as the menu shows, then hold again: the new menu keeps its ring.
+            Input.Press(KeyCode.E);
+            while (!Hud.instance.m_radialMenu.Active)
+            {
+                Host.Step();
+            }
+            Input.Release(KeyCode.E);
+            Host.Run(0.3f);
             HoldUseAndChoose(new Vector2(-1f, -1f));
             Assert.True(ConveyorFilterWindow.IsOpen);
             Assert.DoesNotMatch("Native radial|Ring menu", Boot.Output.ToString());

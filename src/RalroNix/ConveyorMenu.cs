@@ -218,6 +218,14 @@ namespace RalroNix
             }
         }
 
+        private void OnDestroy()
+        {
+            if (material != null)
+            {
+                UnityEngine.Object.Destroy(material);
+            }
+        }
+
         private void Update()
         {
             if (material == null || Time.time < next)
@@ -311,6 +319,11 @@ namespace RalroNix
                 UnityEngine.Object.Destroy(root);
             }
             root = null;
+        }
+
+        internal static bool IsCurrent(GameObject ring)
+        {
+            return ring == root;
         }
 
         // One pixel of antialiasing on every edge.
@@ -623,8 +636,9 @@ namespace RalroNix
 
         private void OnDisable()
         {
-            // Past its first moments, a disabled ring gives the game its look back.
-            if (Time.time - born > 0.1f)
+            // Past its first moments, a disabled ring gives the game its look back,
+            // unless a newer ring has taken its place.
+            if (Time.time - born > 0.1f && RustRing.IsCurrent(gameObject))
             {
                 RustRing.Restore();
             }

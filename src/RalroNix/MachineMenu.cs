@@ -413,6 +413,7 @@ namespace RalroNix
             }
             catch (System.Exception e)
             {
+                ForcePlaceMode = false;
                 Plugin.Log.LogWarning("Native radial failed, opening the window instead: " + e.Message);
                 return false;
             }

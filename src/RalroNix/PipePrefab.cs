@@ -233,6 +233,7 @@ namespace RalroNix {
                 Plugin.Log.LogWarning("Pipe object has no network id, it will not be saved");
             } else {
                 line.Save(pipe);
+                line.InvokeRepeating("Refresh", 3f, 3f);
             }
             line.Build(pipe);
             return line;

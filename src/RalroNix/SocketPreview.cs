@@ -251,7 +251,11 @@ namespace RalroNix
 
         void OnDestroy()
         {
-            Clear();
+            // Only the preview that drew the rings clears the shared sockets.
+            if (ringRoot != null)
+            {
+                Clear();
+            }
         }
 
         void Update()

@@ -60,7 +60,7 @@ namespace RalroNix
             {
                 int w = b.W + Pad * 2, h = b.H + Pad * 2;
                 if (x + w > Size) { x = 0; y += row; row = 0; }
-                if (y + h > Size) return false;
+                if (w > Size || y + h > Size) return false;
                 b.X = x + Pad; b.Y = y + Pad;
                 x += w; row = Mathf.Max(row, h);
             }

@@ -289,7 +289,8 @@ namespace RalroNix
                 lift = Vector3.up - dir * Vector3.Dot(Vector3.up, dir);
                 if (lift.sqrMagnitude < TapSeconds)
                 {
-                    return true;
+                    HopReason = "Not enough room to hop here";
+                    return false;
                 }
             }
             lift.Normalize();
