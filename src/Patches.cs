@@ -221,12 +221,10 @@ namespace RalroNix
                 if (c.transform.IsChildOf(transform))
                     continue;
                 Piece host = c.GetComponentInParent<Piece>();
-                if (host == null || c.isTrigger || !SocketPreview.IsHost(host.gameObject.name))
+                if (host == null || !SocketPreview.IsHost(host.gameObject.name))
                     continue;
 
-                MeshCollider mesh = c as MeshCollider;
-                Vector3 surface = mesh != null && !mesh.convex ? c.bounds.ClosestPoint(transform.position) : c.ClosestPoint(transform.position);
-                float gap = Vector3.Distance(surface, transform.position);
+                float gap = Gap(host.GetComponent<ZNetView>(), transform.position);
                 if (gap < bestGap)
                 {
                     bestGap = gap;
