@@ -34,7 +34,7 @@ namespace RalroNix
                 if (ZNet.instance != null && ZNet.instance.IsDedicated()) { enabled = false; return; }
                 arrows = new GameObject("DRAROVIO_HoverArrows");
                 arrows.transform.SetParent(transform, false);
-                PortArrows.Build(arrows.transform, "DRAROVIO_Conveyor");
+                PortArrows.Build(arrows.transform, Conveyor.PieceName);
             }
             // Show only while holding a build tool and this conveyor was hovered recently.
             arrows.SetActive(PortArrows.HoldingBuildTool()

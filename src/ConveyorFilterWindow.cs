@@ -568,7 +568,7 @@ namespace RalroNix
             {
                 if (count >= MaxResults) break;
                 if (!WordStartsWith(group, query)) continue;
-                AddResultRow("group:" + group, group, GroupIcon(group));
+                AddResultRow(ItemGroups.Prefix + group, group, GroupIcon(group));
                 count++;
             }
 
@@ -654,7 +654,7 @@ namespace RalroNix
             labelRect.anchorMax = new Vector2(0f, 0.5f);
             labelRect.pivot = new Vector2(0f, 0.5f);
             labelRect.anchoredPosition = new Vector2(46f, 0f);
-            if (id.StartsWith("group:"))
+            if (id.StartsWith(ItemGroups.Prefix))
             {
                 labelText.color = GroupColor;
                 AddGroupBadge(obj.transform, new Vector2(1f, 0.5f), new Vector2(-8f, 0f));
@@ -718,8 +718,8 @@ namespace RalroNix
 
         private static void BuildCard(FilterEntry entry)
         {
-            bool isGroup = entry.Id.StartsWith("group:");
-            string label = isGroup ? entry.Id.Substring("group:".Length) : entry.Id;
+            bool isGroup = entry.Id.StartsWith(ItemGroups.Prefix);
+            string label = isGroup ? entry.Id.Substring(ItemGroups.Prefix.Length) : entry.Id;
             Sprite icon = null;
             if (isGroup) icon = GroupIcon(label);
             else

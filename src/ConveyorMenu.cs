@@ -247,7 +247,7 @@ namespace RalroNix
             {
                 // Switched on: green when its status says it runs, amber otherwise.
                 int status = ConveyorSwitch.StatusOf(view.GetZDO());
-                wanted = status == 1 ? 1 : 2;
+                wanted = status == ConveyorSwitch.StatusMoving ? 1 : 2;
             }
             if (wanted == state)
             {

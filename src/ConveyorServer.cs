@@ -61,7 +61,7 @@ namespace RalroNix
             {
                 return false;
             }
-            return box.Role == 0 || MachineStorage.IsFuel(box.Kind.Machine, item) == (box.Role == 2);
+            return box.Role == AdapterRole.Any || MachineStorage.IsFuel(box.Kind.Machine, item) == (box.Role == AdapterRole.Fuel);
         }
 
         private static readonly Dictionary<int, Kind> kinds = new Dictionary<int, Kind>();
@@ -80,8 +80,8 @@ namespace RalroNix
         private static readonly Dictionary<ZDOID, CachedBox> boxCache = new Dictionary<ZDOID, CachedBox>();
         private static readonly HashSet<string> reported = new HashSet<string>();
         private static readonly Dictionary<ZDOID, float> lastDiagnosis = new Dictionary<ZDOID, float>();
-        private static readonly int CombinerHash = "DRAROVIO_Combiner".GetStableHashCode();
-        private static readonly int SplitterHash = "DRAROVIO_Splitter".GetStableHashCode();
+        private static readonly int CombinerHash = Conveyor.CombinerName.GetStableHashCode();
+        private static readonly int SplitterHash = Conveyor.SplitterName.GetStableHashCode();
 
         internal static void Register()
         {
@@ -659,13 +659,13 @@ namespace RalroNix
                 {
                     specific = entry;
                 }
-                else if (entry.Id.StartsWith("group:"))
+                else if (entry.Id.StartsWith(ItemGroups.Prefix))
                 {
                     if (info == null)
                     {
                         info = new ItemInfo { Prefab = prefab, Data = item };
                     }
-                    if (ItemGroups.Matches(entry.Id.Substring("group:".Length), info))
+                    if (ItemGroups.Matches(entry.Id.Substring(ItemGroups.Prefix.Length), info))
                     {
                         matched = true;
                     }
@@ -745,7 +745,7 @@ namespace RalroNix
             {
                 return;
             }
-            box.Role = leaf != null && AdapterLink.IsAdapter(leaf) ? Mathf.Max(0, leaf.GetInt("drarovio_role", 0)) : 0;
+            box.Role = leaf != null && AdapterLink.IsAdapter(leaf) ? Mathf.Max(0, leaf.GetInt(AdapterRole.Key, AdapterRole.Any)) : AdapterRole.Any;
             Box existing = destinations.Find(other => other.Zdo.m_uid.Equals(box.Zdo.m_uid));
             if (existing == null)
             {
@@ -753,7 +753,7 @@ namespace RalroNix
             }
             else if (existing.Role != box.Role)
             {
-                existing.Role = 0; // one box served through different adapters takes anything
+                existing.Role = AdapterRole.Any; // one box served through different adapters takes anything
             }
         }
 
@@ -819,7 +819,7 @@ namespace RalroNix
                 Graph graph = new Graph();
                 foreach (ZDO zdo in WorldIndex.Pipes)
                 {
-                    byte[] bytes = zdo.GetByteArray("drarovio_pipe");
+                    byte[] bytes = zdo.GetByteArray(PipeLine.Key);
                     Pipe pipe = bytes != null && bytes.Length != 0 ? PipeLine.Read(bytes) : null;
                     if (pipe != null)
                     {
@@ -884,7 +884,7 @@ namespace RalroNix
             Pipe outPipe = graph.OutOf(id, 1);
             if (inPipe == null || outPipe == null)
             {
-                SetStatus(conveyor, inPipe == null ? 6 : 7);
+                SetStatus(conveyor, inPipe == null ? ConveyorSwitch.StatusNoInputPipe : ConveyorSwitch.StatusNoOutputPipe);
                 Skip(id, inPipe == null ? "no pipe on the input" : "no pipe on the output");
                 return null;
             }
@@ -910,7 +910,7 @@ namespace RalroNix
             destinations.RemoveAll(box => Simulated(sim, box) == null);
             if (sources.Count == 0 || destinations.Count == 0)
             {
-                SetStatus(conveyor, 8);
+                SetStatus(conveyor, ConveyorSwitch.StatusNoBoxes);
                 Skip(id, "sources found " + found + " readable " + sources.Count
                     + ", destinations found " + reachable + " readable " + destinations.Count);
                 return null;
@@ -926,7 +926,7 @@ namespace RalroNix
             }
             if (lanes.Count == 0)
             {
-                SetStatus(conveyor, 2);
+                SetStatus(conveyor, ConveyorSwitch.StatusSourceEmpty);
                 Skip(id, "the " + sources.Count + " source box(es) hold nothing it can take");
                 idleSignature[id] = signature;
                 return null;
@@ -984,7 +984,7 @@ namespace RalroNix
             else
             {
                 idleSignature.Remove(id);
-                SetStatus(conveyor, 1);
+                SetStatus(conveyor, ConveyorSwitch.StatusMoving);
             }
             return transfers;
         }
@@ -1025,8 +1025,8 @@ namespace RalroNix
                     }
                 }
             }
-            return refused ? 4 : needsFuel ? 5
-                : filtered ? 3 : 2;
+            return refused ? ConveyorSwitch.StatusDestinationFull : needsFuel ? ConveyorSwitch.StatusDestinationRejects
+                : filtered ? ConveyorSwitch.StatusNoMatch : ConveyorSwitch.StatusSourceEmpty;
         }
 
         // Logged at most every 20 seconds, so an idle conveyor still says why it does nothing.
@@ -1074,8 +1074,8 @@ namespace RalroNix
                     }
                     else if (destination.Kind.Machine != null && !Takes(destination, lane.Item))
                     {
-                        why = destination.Role == 0 ? "machine does not accept it"
-                            : "this input only takes " + (destination.Role == 2 ? "fuel" : "ore");
+                        why = destination.Role == AdapterRole.Any ? "machine does not accept it"
+                            : "this input only takes " + (destination.Role == AdapterRole.Fuel ? "fuel" : "ore");
                     }
                     else
                     {

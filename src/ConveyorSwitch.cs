@@ -55,9 +55,9 @@ namespace RalroNix
             ZNetView first = start != null ? start.GetComponent<ZNetView>() : null;
             if (first == null || !first.IsValid() || ZNetScene.instance == null || ZDOMan.instance == null) return;
             bool on = !IsOn(first.GetZDO());
-            int conveyor = StringExtensionMethods.GetStableHashCode("DRAROVIO_Conveyor");
-            int splitter = StringExtensionMethods.GetStableHashCode("DRAROVIO_Splitter");
-            int combiner = StringExtensionMethods.GetStableHashCode("DRAROVIO_Combiner");
+            int conveyor = StringExtensionMethods.GetStableHashCode(Conveyor.PieceName);
+            int splitter = StringExtensionMethods.GetStableHashCode(Conveyor.SplitterName);
+            int combiner = StringExtensionMethods.GetStableHashCode(Conveyor.CombinerName);
 
             ZDOID firstId = first.GetZDO().m_uid;
             HashSet<ZDOID> seen = new HashSet<ZDOID> { firstId };
@@ -114,7 +114,7 @@ namespace RalroNix
         // a conveyor starts out turned off until somebody turns it on.
         private static void Postfix(Piece __instance)
         {
-            if (!ConveyorSwitch.StartOff || !__instance.name.StartsWith("DRAROVIO_Conveyor")) return;
+            if (!ConveyorSwitch.StartOff || !__instance.name.StartsWith(Conveyor.PieceName)) return;
             ZNetView view = __instance.GetComponent<ZNetView>();
             if (view != null && view.IsValid() && view.IsOwner())
                 view.GetZDO().Set(ConveyorSwitch.Key, 0);

@@ -81,7 +81,7 @@ namespace RalroNix
                 {
                     continue;
                 }
-                if (entry.Piece == "DRAROVIO_LinkTool")
+                if (entry.Piece == Plugin.LinkToolName)
                 {
                     Recipe recipe = ObjectDB.instance.m_recipes.Find(r =>
                         r != null && r.name == "Recipe_" + entry.Piece);

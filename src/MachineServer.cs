@@ -66,8 +66,8 @@ namespace RalroNix
     {
         private static readonly string[] Names = new string[]
         {
-            "DRAROVIO_Conveyor", "DRAROVIO_Splitter", "DRAROVIO_Combiner",
-            "DRAROVIO_AdapterDual", "DRAROVIO_AdapterIn", "DRAROVIO_AdapterOut"
+            Conveyor.PieceName, Conveyor.SplitterName, Conveyor.CombinerName,
+            Conveyor.AdapterDualName, Conveyor.AdapterInName, Conveyor.AdapterOutName
         };
 
         private static bool done;
@@ -119,16 +119,16 @@ namespace RalroNix
             };
 
             // The belt pieces are turned so the icon camera sees them from above.
-            if (name == "DRAROVIO_Conveyor" || name == "DRAROVIO_Splitter" || name == "DRAROVIO_Combiner")
+            if (name == Conveyor.PieceName || name == Conveyor.SplitterName || name == Conveyor.CombinerName)
             {
                 Quaternion toTop = Quaternion.Euler(-90f, 0f, 0f) * Quaternion.Euler(0f, 90f, 0f);
-                if (name == "DRAROVIO_Conveyor")
+                if (name == Conveyor.PieceName)
                 {
                     request.Rotation = Quaternion.Euler(0f, 0f, 180f) * Quaternion.Euler(180f, 0f, 0f) * toTop;
                 }
                 else
                 {
-                    request.Rotation = Quaternion.Euler(0f, 0f, name == "DRAROVIO_Splitter" ? -90f : 90f) * toTop;
+                    request.Rotation = Quaternion.Euler(0f, 0f, name == Conveyor.SplitterName ? -90f : 90f) * toTop;
                 }
             }
 
@@ -260,7 +260,7 @@ namespace RalroNix
                 readySince = Time.time;
             }
 
-            return PipeServer.Resolved && Time.time - readySince >= 15f;
+            return PipeServer.Resolved && Time.time - readySince >= StartDelay;
         }
 
         private static float TakeAgeRequest()
@@ -386,9 +386,9 @@ namespace RalroNix
                 return;
             }
 
-            if (debtSeconds > 604800.0)
+            if (debtSeconds > MaxElapsed)
             {
-                debtSeconds = 604800.0;
+                debtSeconds = MaxElapsed;
             }
 
             Vector3 rootPos = zdo.GetVec3(RootPosKey, Vector3.zero);
@@ -525,9 +525,9 @@ namespace RalroNix
                 return;
             }
 
-            if (debtSeconds > 604800.0)
+            if (debtSeconds > MaxElapsed)
             {
-                debtSeconds = 604800.0;
+                debtSeconds = MaxElapsed;
             }
 
             if (smelter.m_windmill != null)
@@ -626,8 +626,8 @@ namespace RalroNix
             {
                 // No fuel left and this machine has the fire switch: it goes out, and is marked to
                 // light again once the fuel is back. The fuel count is cleared as well.
-                zdo.Set("drarovio_on", 0);
-                zdo.Set("drarovio_resume", 1);
+                zdo.Set(MachineStorage.OnKey, 0);
+                zdo.Set(MachineStorage.ResumeKey, 1);
                 zdo.Set(ZDOVars.s_fuel, 0f);
             }
 
@@ -660,7 +660,7 @@ namespace RalroNix
         // so a deliberate switch-off never restarts.
         private static bool TryResumeOffline(ZDO zdo, Smelter smelter, MachineStorage.MachineKind kind, DateTime now)
         {
-            if (!MachineStorage.AutoResume || !kind.Toggle || !kind.HasFuel || zdo.GetInt("drarovio_resume", 0) == 0)
+            if (!MachineStorage.AutoResume || !kind.Toggle || !kind.HasFuel || zdo.GetInt(MachineStorage.ResumeKey, 0) == 0)
             {
                 return false;
             }
@@ -671,8 +671,8 @@ namespace RalroNix
                 return false;
             }
 
-            zdo.Set("drarovio_on", 1);
-            zdo.Set("drarovio_resume", 0);
+            zdo.Set(MachineStorage.OnKey, 1);
+            zdo.Set(MachineStorage.ResumeKey, 0);
 
             // Clock starts now.
             zdo.Set(ZDOVars.s_startTime, now.Ticks);
@@ -686,7 +686,7 @@ namespace RalroNix
 
         private static bool IsRunning(ZDO zdo, MachineStorage.MachineKind kind)
         {
-            return !kind.Toggle || zdo.GetInt("drarovio_on", 0) != 0;
+            return !kind.Toggle || zdo.GetInt(MachineStorage.OnKey, 0) != 0;
         }
 
         private static string FindOre(Inventory inventory, Smelter smelter, MachineStorage.MachineKind kind, string preferred)
@@ -766,9 +766,9 @@ namespace RalroNix
                 return;
             }
 
-            if (debtSeconds > 604800.0)
+            if (debtSeconds > MaxElapsed)
             {
-                debtSeconds = 604800.0;
+                debtSeconds = MaxElapsed;
             }
 
             zdo.Set(ZDOVars.s_lastTime, now.Ticks);

@@ -40,7 +40,7 @@ namespace RalroNix
         private List<Spec> Layout()
         {
             List<Spec> specs = new List<Spec>();
-            if (gameObject.name.StartsWith("DRAROVIO_Conveyor"))
+            if (gameObject.name.StartsWith(Conveyor.PieceName))
             {
                 foreach (float z in new float[] { -0.1f, 0.1f })
                 {
@@ -168,7 +168,7 @@ namespace RalroNix
             float lift;
             if (view != null && view.IsValid())
             {
-                lift = view.GetZDO().GetFloat("drarovio_lift", 0f);
+                lift = view.GetZDO().GetFloat(MountLift.Key, 0f);
                 next = Time.time + 2f;
             }
             else if (Player.m_localPlayer != null && Player.m_localPlayer.m_placementGhost == gameObject)

@@ -16,7 +16,7 @@ namespace RalroNix
         // Conveyor pieces are capped at 2 cm, everything else at 3 cm.
         internal static float Cap(string pieceName)
         {
-            return pieceName.StartsWith("DRAROVIO_Conveyor") ? 0.02f : 0.03f;
+            return pieceName.StartsWith(Conveyor.PieceName) ? 0.02f : 0.03f;
         }
 
         // Amount the host's geometry sticks out along the normal beyond the hit point,
@@ -74,7 +74,7 @@ namespace RalroNix
         {
             string name = __instance.name;
             if (MountLift.Current <= 0f
-                || !(name.StartsWith("DRAROVIO_Conveyor") || Conveyor.IsJunction(name)))
+                || !(name.StartsWith(Conveyor.PieceName) || Conveyor.IsJunction(name)))
             {
                 return;
             }

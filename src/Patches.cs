@@ -16,7 +16,7 @@ namespace RalroNix
 
             Piece selected = __instance.m_buildPieces.GetSelectedPiece();
             if (selected == null
-                || (selected.gameObject.name != "DRAROVIO_Conveyor"
+                || (selected.gameObject.name != Conveyor.PieceName
                     && !Conveyor.IsJunction(selected.gameObject.name)
                     && !Conveyor.IsAdapter(selected.gameObject.name)))
                 return;
@@ -72,7 +72,7 @@ namespace RalroNix
                 return;
 
             string name = piece.gameObject.name;
-            if (name != "DRAROVIO_Conveyor" && name != "DRAROVIO_Splitter" && name != "DRAROVIO_Combiner" && !Conveyor.IsAdapter(name))
+            if (name != Conveyor.PieceName && name != Conveyor.SplitterName && name != Conveyor.CombinerName && !Conveyor.IsAdapter(name))
                 return;
 
             Sounds.Place(__instance.m_placementGhost != null ? __instance.m_placementGhost.transform.position : __instance.transform.position);
@@ -83,8 +83,8 @@ namespace RalroNix
         internal const string HostKey = "drarovio_host";
         private const string PosKey = "drarovio_host_pos";
         private const string PrefabKey = "drarovio_host_prefab";
-        internal static readonly string[] Names = { "DRAROVIO_AdapterDual", "DRAROVIO_AdapterIn", "DRAROVIO_AdapterOut" };
-        private static readonly int[] Hashes = { "DRAROVIO_AdapterDual".GetStableHashCode(), "DRAROVIO_AdapterIn".GetStableHashCode(), "DRAROVIO_AdapterOut".GetStableHashCode() };
+        internal static readonly string[] Names = { Conveyor.AdapterDualName, Conveyor.AdapterInName, Conveyor.AdapterOutName };
+        private static readonly int[] Hashes = { Conveyor.AdapterDualName.GetStableHashCode(), Conveyor.AdapterInName.GetStableHashCode(), Conveyor.AdapterOutName.GetStableHashCode() };
 
         internal static bool IsAdapter(ZDO zdo)
         {
@@ -159,7 +159,7 @@ namespace RalroNix
             Verify(zdo);
 
             // an inlet adapter without a stored role gets it written here
-            if (gameObject.name.StartsWith("DRAROVIO_AdapterIn") && zdo.GetInt("drarovio_role", -1) < 0)
+            if (gameObject.name.StartsWith(Conveyor.AdapterInName) && zdo.GetInt(AdapterRole.Key, -1) < 0)
             {
                 ZDO box = AdapterLink.Host(zdo);
                 ZNetView boxNet = box != null && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(box) : null;
@@ -170,9 +170,9 @@ namespace RalroNix
         // only inlet adapters carry a role, derived from their host
         private void AssignRole(ZDO zdo, Piece host)
         {
-            if (host == null || !gameObject.name.StartsWith("DRAROVIO_AdapterIn") || (ZNet.instance != null && ZNet.instance.IsDedicated()))
+            if (host == null || !gameObject.name.StartsWith(Conveyor.AdapterInName) || (ZNet.instance != null && ZNet.instance.IsDedicated()))
                 return;
-            zdo.Set("drarovio_role", AdapterRole.For(host, transform.position));
+            zdo.Set(AdapterRole.Key, AdapterRole.For(host, transform.position));
         }
 
         private void FindHost()
@@ -339,7 +339,7 @@ namespace RalroNix
             if (onPiece != null && SocketPreview.IsKiln(onPiece.gameObject.name))
             {
                 if (SocketPreview.TryKilnSpot(onPiece, out Vector3 spot, out Vector3 spotNormal)
-                    && Clean(pieceName) == "DRAROVIO_AdapterDual")
+                    && Clean(pieceName) == Conveyor.AdapterDualName)
                 {
                     position = spot;
                     normal = spotNormal;
@@ -352,9 +352,9 @@ namespace RalroNix
             }
             // other hosts take in and out adapters on the nearest matching spot
             else if (onPiece != null && SocketPreview.IsHost(onPiece.gameObject.name)
-                && !Chests.Contains(Clean(onPiece.gameObject.name)) && Clean(pieceName) != "DRAROVIO_AdapterDual")
+                && !Chests.Contains(Clean(onPiece.gameObject.name)) && Clean(pieceName) != Conveyor.AdapterDualName)
             {
-                bool needOut = Clean(pieceName) == "DRAROVIO_AdapterOut";
+                bool needOut = Clean(pieceName) == Conveyor.AdapterOutName;
                 SocketPreview.Spot best = null;
                 float bestDist = 1.2f;
                 foreach (SocketPreview.Spot spot in SocketPreview.MachineSpots(onPiece))
@@ -378,7 +378,7 @@ namespace RalroNix
                 }
             }
             // chests take the dual adapter on the face that was hit
-            else if (onPiece != null && Chests.Contains(Clean(onPiece.gameObject.name)) && Clean(pieceName) == "DRAROVIO_AdapterDual"
+            else if (onPiece != null && Chests.Contains(Clean(onPiece.gameObject.name)) && Clean(pieceName) == Conveyor.AdapterDualName
                 && Face(onPiece.transform, hit.normal, out Vector3 facePosition, out Vector3 faceNormal, out Vector3 faceForward))
             {
                 position = facePosition;
@@ -561,34 +561,34 @@ namespace RalroNix
         // local mouths of each piece
         internal static void Build(Transform parent, string name)
         {
-            float h = 0.075f, back = -0.13f, front = 0.2f;
-            float[] lanes = new[] { -0.16f, 0f, 0.16f };
+            float h = Conveyor.JunctionAxis, back = Conveyor.JunctionBackZ, front = Conveyor.JunctionFrontZ;
+            float[] lanes = new[] { -Conveyor.JunctionBarrelX, 0f, Conveyor.JunctionBarrelX };
 
-            if (name.StartsWith("DRAROVIO_Conveyor"))
+            if (name.StartsWith(Conveyor.PieceName))
             {
                 Add(parent, new Vector3(0f, 0.1f, -0.182f), Vector3.back, true);
                 Add(parent, new Vector3(0f, 0.1f, 0.182f), Vector3.forward, false);
             }
-            else if (name.StartsWith("DRAROVIO_Splitter"))
+            else if (name.StartsWith(Conveyor.SplitterName))
             {
                 Add(parent, new Vector3(0f, h, back), Vector3.back, true);
                 foreach (float s in lanes)
                     Add(parent, new Vector3(s, h, front), Vector3.forward, false);
             }
-            else if (name.StartsWith("DRAROVIO_Combiner"))
+            else if (name.StartsWith(Conveyor.CombinerName))
             {
                 foreach (float s in lanes)
                     Add(parent, new Vector3(s, h, front), Vector3.forward, true);
                 Add(parent, new Vector3(0f, h, back), Vector3.back, false);
             }
-            else if (name.StartsWith("DRAROVIO_AdapterDual"))
+            else if (name.StartsWith(Conveyor.AdapterDualName))
             {
                 Add(parent, new Vector3(0.16f, 0.105f, 0f), Vector3.right, true);
                 Add(parent, new Vector3(-0.16f, 0.105f, 0f), Vector3.left, false);
             }
-            else if (name.StartsWith("DRAROVIO_AdapterIn"))
+            else if (name.StartsWith(Conveyor.AdapterInName))
                 Add(parent, new Vector3(0.135f, 0.08f, 0f), Vector3.right, true);
-            else if (name.StartsWith("DRAROVIO_AdapterOut"))
+            else if (name.StartsWith(Conveyor.AdapterOutName))
                 Add(parent, new Vector3(-0.135f, 0.08f, 0f), Vector3.left, false);
         }
     }
@@ -625,7 +625,7 @@ namespace RalroNix
 
         public string GetHoverName()
         {
-            return gameObject.name.StartsWith("DRAROVIO_Splitter") ? "Splitter" : "Combiner";
+            return gameObject.name.StartsWith(Conveyor.SplitterName) ? "Splitter" : "Combiner";
         }
 
         public float GetHoverOffset()

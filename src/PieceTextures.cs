@@ -15,7 +15,7 @@ namespace RalroNix
 
         internal static string FileFor(string name)
         {
-            if (name.StartsWith("DRAROVIO_Conveyor")) return "DRAROVIO_conveyor.png";
+            if (name.StartsWith(Conveyor.PieceName)) return "DRAROVIO_conveyor.png";
             if (Conveyor.IsJunction(name)) return "DRAROVIO_junction.png";
             if (Conveyor.IsAdapter(name)) return "DRAROVIO_adapter.png";
             return null;

@@ -103,7 +103,7 @@ namespace RalroNix {
             removedAdapters.Clear();
             foreach (var zdo in WorldIndex.Adapters) {
                 try {
-                    var hostId = zdo.GetZDOID("drarovio_host");
+                    var hostId = zdo.GetZDOID(AdapterLink.HostKey);
                     if (hostId.Equals(default(ZDOID))) continue;
                     var host = AdapterLink.Host(zdo);
                     if (host != null) {
@@ -126,11 +126,11 @@ namespace RalroNix {
         }
 
         private static void CheckPipe(ZDO zdo) {
-            var bytes = zdo.GetByteArray("drarovio_pipe");
+            var bytes = zdo.GetByteArray(PipeLine.Key);
             var pipe = bytes != null && bytes.Length > 0 ? PipeLine.Read(bytes) : null;
             if (pipe != null && PipeRef.Resolve(pipe)) {
                 zdo.SetOwner(ZDOMan.GetSessionID());
-                zdo.Set("drarovio_pipe", PipeLine.Serialize(pipe));
+                zdo.Set(PipeLine.Key, PipeLine.Serialize(pipe));
                 WorldIndex.MarkDirty();
                 Plugin.Log.LogInfo("Pipe " + zdo.m_uid + " ends re-linked after load");
             }
@@ -192,7 +192,7 @@ namespace RalroNix {
     }
 
     internal class PipeLine : MonoBehaviour {
-        private const string Key = "drarovio_pipe";
+        internal const string Key = "drarovio_pipe";
         // 2 added the flanges, 3 the end positions and pieces, 4 the colour
         private const int Version = 4;
         // a ZDO has its own size limit: never trust a raw count promised in the data

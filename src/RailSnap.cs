@@ -34,7 +34,7 @@ namespace RalroNix
 
         private static bool IsRailPiece(string name)
         {
-            return name.StartsWith("DRAROVIO_Conveyor") || Conveyor.IsJunction(name);
+            return name.StartsWith(Conveyor.PieceName) || Conveyor.IsJunction(name);
         }
 
         internal static Vector3 Apply(Piece prefab, GameObject ghost, Vector3 point,

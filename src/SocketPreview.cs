@@ -27,8 +27,8 @@ namespace RalroNix
             "blastfurnace", "charcoal_kiln", "windmill", "piece_spinningwheel",
             "eitrrefinery", "piece_FrostKiln", "piece_beehive", "piece_birdnest",
             "piece_sapcollector",
-            "DRAROVIO_Conveyor", "DRAROVIO_Splitter", "DRAROVIO_Combiner",
-            "DRAROVIO_AdapterDual", "DRAROVIO_AdapterIn", "DRAROVIO_AdapterOut"
+            Conveyor.PieceName, Conveyor.SplitterName, Conveyor.CombinerName,
+            Conveyor.AdapterDualName, Conveyor.AdapterInName, Conveyor.AdapterOutName
         };
 
         // Cached kiln spots and machine spots, per piece instance.
@@ -232,7 +232,7 @@ namespace RalroNix
         {
             string clean = CleanName(name);
             return SupportedNames.Contains(clean)
-                && clean != "DRAROVIO_Conveyor"
+                && clean != Conveyor.PieceName
                 && !Conveyor.IsJunction(clean)
                 && !Conveyor.IsAdapter(clean);
         }
@@ -577,7 +577,7 @@ namespace RalroNix
             }
 
             string name = CleanName(piece.gameObject.name);
-            if (name == "DRAROVIO_Conveyor")
+            if (name == Conveyor.PieceName)
             {
                 return BuildConveyorRings(piece, material);
             }
@@ -585,9 +585,9 @@ namespace RalroNix
             {
                 return BuildAdapterRings(piece, GetJunctionMaterial(), name);
             }
-            if (name == "DRAROVIO_Splitter" || name == "DRAROVIO_Combiner")
+            if (name == Conveyor.SplitterName || name == Conveyor.CombinerName)
             {
-                return BuildJunctionRings(piece, GetJunctionMaterial(), name == "DRAROVIO_Splitter");
+                return BuildJunctionRings(piece, GetJunctionMaterial(), name == Conveyor.SplitterName);
             }
 
             Smelter smelter = piece.GetComponent<Smelter>();
@@ -979,12 +979,12 @@ namespace RalroNix
         {
             Vector3 outward = -OutwardNormal(piece.transform, point);
             bool found = false;
-            float bestDistance = 1f;
+            float bestDistance = SnapRange;
             Vector3 bestPoint = point;
             Vector3 bestNormal = Vector3.up;
             foreach (Vector3 dir in SnapDirections)
             {
-                RaycastHit[] hits = Physics.RaycastAll(point, dir, 1f, mask, QueryTriggerInteraction.Ignore);
+                RaycastHit[] hits = Physics.RaycastAll(point, dir, SnapRange, mask, QueryTriggerInteraction.Ignore);
                 foreach (RaycastHit hit in hits)
                 {
                     if (hit.distance < bestDistance && hit.collider.GetComponentInParent<Piece>() == piece)
@@ -1055,14 +1055,14 @@ namespace RalroNix
             var root = new GameObject("DRAROVIO_SocketPreview");
             Transform tf = piece.transform;
             // Each adapter rings only its real ports.
-            if (name == "DRAROVIO_AdapterDual")
+            if (name == Conveyor.AdapterDualName)
             {
                 AddJunctionRing(root.transform, tf, material, new Vector3(0.16f, 0.105f, 0f), Vector3.right, InputColor);
                 AddJunctionRing(root.transform, tf, material, new Vector3(-0.16f, 0.105f, 0f), Vector3.left, OutputColor);
                 AddPortArrow(root.transform, tf, new Vector3(0.16f, 0.105f, 0f), Vector3.right, true, InputColor);
                 AddPortArrow(root.transform, tf, new Vector3(-0.16f, 0.105f, 0f), Vector3.left, false, OutputColor);
             }
-            else if (name == "DRAROVIO_AdapterIn")
+            else if (name == Conveyor.AdapterInName)
             {
                 AddJunctionRing(root.transform, tf, material, new Vector3(0.135f, 0.08f, 0f), Vector3.right, InputColor);
                 AddPortArrow(root.transform, tf, new Vector3(0.135f, 0.08f, 0f), Vector3.right, true, InputColor);
@@ -1285,14 +1285,14 @@ namespace RalroNix
         {
             var root = new GameObject("DRAROVIO_SocketPreview");
             Transform tf = piece.transform;
-            float y = 0.075f;
+            float y = Conveyor.JunctionAxis;
 
-            Vector3 input = new Vector3(0f, y, -0.13f);
+            Vector3 input = new Vector3(0f, y, Conveyor.JunctionBackZ);
             Vector3[] outputs =
             {
-                new Vector3(-0.16f, y, 0.2f),
-                new Vector3(0f, y, 0.2f),
-                new Vector3(0.16f, y, 0.2f)
+                new Vector3(-Conveyor.JunctionBarrelX, y, Conveyor.JunctionFrontZ),
+                new Vector3(0f, y, Conveyor.JunctionFrontZ),
+                new Vector3(Conveyor.JunctionBarrelX, y, Conveyor.JunctionFrontZ)
             };
 
             if (splitter)

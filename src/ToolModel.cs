@@ -100,13 +100,13 @@ namespace RalroNix
             {
                 return;
             }
-            GameObject tool = ObjectDB.instance.GetItemPrefab("DRAROVIO_LinkTool");
-            Material shader = PipeTool.GetPipeMaterial();
-            if (tool == null || shader == null)
+            GameObject tool = ObjectDB.instance.GetItemPrefab(Plugin.LinkToolName);
+            Material pipeMaterial = PipeTool.GetPipeMaterial();
+            if (tool == null || pipeMaterial == null)
             {
                 return;
             }
-            Material wrenchMaterial = new Material(shader);
+            Material wrenchMaterial = new Material(pipeMaterial);
             wrenchMaterial.mainTexture = wrenchTexture;
             wrenchMaterial.color = Color.white;
             Neutral(wrenchMaterial, "refreshed");

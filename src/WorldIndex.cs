@@ -73,14 +73,14 @@ namespace RalroNix
 
         static WorldIndex()
         {
-            Add("DRAROVIO_PipeLine", Pipes, true);
-            Add("DRAROVIO_Conveyor", Conveyors, true);
-            Add("DRAROVIO_AdapterDual", Adapters, true);
-            Add("DRAROVIO_AdapterIn", Adapters, true);
-            Add("DRAROVIO_AdapterOut", Adapters, true);
+            Add(PipePrefab.Name, Pipes, true);
+            Add(Conveyor.PieceName, Conveyors, true);
+            Add(Conveyor.AdapterDualName, Adapters, true);
+            Add(Conveyor.AdapterInName, Adapters, true);
+            Add(Conveyor.AdapterOutName, Adapters, true);
             // Watched for creation and destruction, but not listed.
-            Add("DRAROVIO_Splitter", null, true);
-            Add("DRAROVIO_Combiner", null, true);
+            Add(Conveyor.SplitterName, null, true);
+            Add(Conveyor.CombinerName, null, true);
             foreach (string prefab in MachineServer.SmelterPrefabs)
             {
                 Add(prefab, Machines, true);
