@@ -96,7 +96,7 @@ namespace RalroNix
                 UvPack.Tag = "dual ports";
                 foreach (float side2 in new[] { -1f, 1f })
                 {
-                    AddCylinder(v, uv, t, new Vector3(side2 * 0.1075f, 0.105f, 0f), new Vector3(side2, 0f, 0f), JunctionAxis, 0.015f, 18);
+                    AddCylinder(v, uv, t, new Vector3(side2 * 0.1075f, 0.105f, 0f), new Vector3(side2, 0f, 0f), 0.075f, 0.015f, 18);
                     // Collar on the outboard end of the barrel.
                     AddCylinder(v, uv, t, new Vector3(side2 * 0.13f, 0.105f, 0f), new Vector3(side2, 0f, 0f), 0.058f, 0.060f, 16);
                 }
@@ -106,7 +106,7 @@ namespace RalroNix
                 float side2 = side;
                 // Single barrel points out on its own side only.
                 UvPack.Tag = "single base plate";
-                AddBox(v, uv, t, new Vector3(0f, 0.01f, 0f), new Vector3(JunctionBarrelX, 0.02f, JunctionBarrelX));
+                AddBox(v, uv, t, new Vector3(0f, 0.01f, 0f), new Vector3(0.16f, 0.02f, 0.16f));
                 UvPack.Tag = "single bolts";
                 float[] offs = { -0.062f, 0.062f };
                 foreach (float x in offs)

@@ -284,10 +284,10 @@ namespace RalroNix
             Vector3 surface = SurfaceNormalAt(a + dir * found[0].T);
             Vector3 lift = surface.sqrMagnitude > 0.01f ? surface : Vector3.up;
             lift -= dir * Vector3.Dot(lift, dir);
-            if (lift.sqrMagnitude < TapSeconds)
+            if (lift.sqrMagnitude < 0.25f)
             {
                 lift = Vector3.up - dir * Vector3.Dot(Vector3.up, dir);
-                if (lift.sqrMagnitude < TapSeconds)
+                if (lift.sqrMagnitude < 0.25f)
                 {
                     HopReason = "Not enough room to hop here";
                     return false;
@@ -300,13 +300,13 @@ namespace RalroNix
             foreach (HopCross cross in found)
             {
                 Vector3 other = cross.Dir - lift * Vector3.Dot(cross.Dir, lift);
-                if (other.sqrMagnitude < BendRadius)
+                if (other.sqrMagnitude < 0.0625f)
                 {
                     HopReason = "Cannot hop over a pipe that runs the same way";
                     return false;
                 }
                 float angle = Vector3.Cross(dir, other.normalized).magnitude;
-                if (angle < TapSeconds)
+                if (angle < 0.25f)
                 {
                     HopReason = "Pipes would overlap side by side";
                     return false;
@@ -442,7 +442,7 @@ namespace RalroNix
         }
 
         // The pipe the crosshair is over, nearest to the line within
-        // HopSeparation of it.
+        // 0.12 of it.
         private static Pipe PipeUnderCrosshair()
         {
             if (GameCamera.instance == null)
@@ -451,7 +451,7 @@ namespace RalroNix
             }
             Transform cam = GameCamera.instance.transform;
             Pipe best = null;
-            float limit = HopSeparation;
+            float limit = 0.12f;
             foreach (Pipe pipe in Pipes)
             {
                 if (pipe.Object == null || !pipe.Object.activeSelf)

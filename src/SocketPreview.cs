@@ -900,7 +900,7 @@ namespace RalroNix
             {
                 for (int b = -half; b <= half; b++)
                 {
-                    Vector3 origin = point + side * (a * HighlightWidth) + Vector3.up * (b * HighlightWidth);
+                    Vector3 origin = point + side * (a * 0.05f) + Vector3.up * (b * 0.05f);
                     float d;
                     if (TrySurfaceDepth(piece, origin, normal, mask, out d))
                     {
@@ -1334,7 +1334,7 @@ namespace RalroNix
 
             Vector3 axisV = Vector3.Cross(normal, axisU).normalized;
 
-            AddRing(parent, material, center, axisU, axisV, HighlightWidth, color, normal);
+            AddRing(parent, material, center, axisU, axisV, 0.05f, color, normal);
         }
 
         static void AddConveyorRing(Transform parent, Transform root, Material material, Vector3 localCenter, Vector3 localNormal, Color color)
