@@ -297,7 +297,7 @@ namespace RalroNix
             for (int i = 1; i <= segs; i++)
             {
                 float a = (float)i / segs * Mathf.PI * 0.5f;
-                Vector3 p = p0 + (0.09f) * new Vector3(side * Mathf.Sin(a), 0f, -Mathf.Cos(a));
+                Vector3 p = p0 + 0.09f * new Vector3(side * Mathf.Sin(a), 0f, -Mathf.Cos(a));
                 Vector3 tangent = new Vector3(side * Mathf.Cos(a), 0f, Mathf.Sin(a));
                 AddBendSegment(v, uv, t, prev, prevTangent, p, tangent, 0.05f, 10);
                 prev = p;

@@ -548,7 +548,7 @@ namespace RalroNix
             return items;
         }
 
-        // Put as much of an ItemStack as the box will take. Returns how much went in, which
+        // Put as much of a stack as the box will take. Returns how much went in, which
         // may be 0 on a machine that does not accept that item or on a full inventory.
         private static int Insert(Box box, Inventory inventory, ItemDrop.ItemData item, int amount)
         {
@@ -870,8 +870,6 @@ namespace RalroNix
             public ItemDrop.ItemData Item;
             public int Moved;
         }
-
-        // ------------------------------------------------------------------ applying on the owner
 
         private static List<Transfer> Plan(ZDO conveyor, Graph graph)
         {

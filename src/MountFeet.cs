@@ -173,7 +173,7 @@ namespace RalroNix
             }
             else if (Player.m_localPlayer != null && Player.m_localPlayer.m_placementGhost == gameObject)
             {
-                // The ghost is never saved to ZDO, so ask the display mode directly.
+                // The ghost is never saved to ZDO, so use the lift computed for this placement.
                 lift = MountLift.Current;
                 next = Time.time + 0.1f;
             }

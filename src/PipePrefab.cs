@@ -8,7 +8,7 @@ namespace RalroNix {
         private static GameObject container, prefab;
 
         internal static GameObject Get() {
-            if ((Object) prefab != null) return prefab;
+            if (prefab != null) return prefab;
 
             container = new GameObject("DRAROVIO_PrefabContainer");
             container.SetActive(false);
