@@ -247,10 +247,10 @@ namespace RalroNix
                 float angle = i * 90f;
                 Vector3 facing = transform.TransformDirection(
                     Quaternion.Euler(0f, angle, 0f) * Vector3.forward);
-                float toCamera = Vector3.Dot(facing, Vector3.up);
-                if (toCamera > bestDot)
+                float upward = Vector3.Dot(facing, Vector3.up);
+                if (upward > bestDot)
                 {
-                    bestDot = toCamera;
+                    bestDot = upward;
                     best = angle;
                 }
             }

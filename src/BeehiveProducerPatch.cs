@@ -40,14 +40,14 @@ namespace RalroNix
                 return;
             }
 
-            int stored = MachineStorage.AddOutput(container, __instance.m_honeyItem, level);
-            if (stored < level)
+            int left = MachineStorage.AddOutput(container, __instance.m_honeyItem, level);
+            if (left < level)
             {
-                __instance.IncreseLevel(stored - level);
+                __instance.IncreseLevel(left - level);
                 if (ConveyorServer.LogMoves)
                 {
                     Plugin.Log.LogInfo(System.DateTime.Now.ToString("HH:mm:ss") + " Producer " +
-                        __instance.gameObject.name + " stored " + (level - stored) + " " +
+                        __instance.gameObject.name + " stored " + (level - left) + " " +
                         __instance.m_honeyItem.gameObject.name);
                 }
             }
@@ -95,14 +95,14 @@ namespace RalroNix
                 return;
             }
 
-            int stored = MachineStorage.AddOutput(container, __instance.m_spawnItem, level);
-            if (stored < level)
+            int left = MachineStorage.AddOutput(container, __instance.m_spawnItem, level);
+            if (left < level)
             {
-                __instance.IncreseLevel(stored - level);
+                __instance.IncreseLevel(left - level);
                 if (ConveyorServer.LogMoves)
                 {
                     Plugin.Log.LogInfo(System.DateTime.Now.ToString("HH:mm:ss") + " Producer " +
-                        __instance.gameObject.name + " stored " + (level - stored) + " " +
+                        __instance.gameObject.name + " stored " + (level - left) + " " +
                         __instance.m_spawnItem.gameObject.name);
                 }
             }

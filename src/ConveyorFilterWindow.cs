@@ -378,12 +378,12 @@ namespace RalroNix
         // Finds a Valheim UI sprite by name, preferring the panel sprites over the item slot sprites.
         private static Sprite GameSprite(InventoryGui gui, string name)
         {
-            var roots = new List<Image>();
-            roots.AddRange(gui.m_container.GetComponentsInChildren<Image>(true));
-            roots.AddRange(gui.m_player.GetComponentsInChildren<Image>(true));
+            var images = new List<Image>();
+            images.AddRange(gui.m_container.GetComponentsInChildren<Image>(true));
+            images.AddRange(gui.m_player.GetComponentsInChildren<Image>(true));
             if (gui.m_containerGrid != null && gui.m_containerGrid.m_elementPrefab != null)
-                roots.AddRange(gui.m_containerGrid.m_elementPrefab.GetComponentsInChildren<Image>(true));
-            foreach (Image image in roots)
+                images.AddRange(gui.m_containerGrid.m_elementPrefab.GetComponentsInChildren<Image>(true));
+            foreach (Image image in images)
             {
                 if (image.sprite != null && image.sprite.name == name)
                 {

@@ -114,9 +114,9 @@ namespace RalroNix
                         nativeStarted = Time.time;
                         return;
                     }
-                    Piece the_belt = pending;
+                    Piece conveyor = pending;
                     Reset();
-                    ConveyorFilterWindow.Open(the_belt);
+                    ConveyorFilterWindow.Open(conveyor);
                 }
                 return;
             }

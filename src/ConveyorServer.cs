@@ -999,7 +999,7 @@ namespace RalroNix
         private static int WhyNothing(List<Lane> lanes, List<Box> destinations, Dictionary<ZDOID, Inventory> sim, List<FilterEntry> filter)
         {
             bool refused = false;
-            bool needsFuel = false;
+            bool rejects = false;
             bool filtered = false;
             foreach (Lane lane in lanes)
             {
@@ -1015,7 +1015,7 @@ namespace RalroNix
                     }
                     else if (destination.Kind.Producer || (destination.Kind.Machine != null && !Takes(destination, lane.Item)))
                     {
-                        needsFuel = true;
+                        rejects = true;
                     }
                     else
                     {
@@ -1023,7 +1023,7 @@ namespace RalroNix
                     }
                 }
             }
-            return refused ? ConveyorSwitch.StatusDestinationFull : needsFuel ? ConveyorSwitch.StatusDestinationRejects
+            return refused ? ConveyorSwitch.StatusDestinationFull : rejects ? ConveyorSwitch.StatusDestinationRejects
                 : filtered ? ConveyorSwitch.StatusNoMatch : ConveyorSwitch.StatusSourceEmpty;
         }
 
@@ -1360,8 +1360,8 @@ namespace RalroNix
             }
             long request = pkg.ReadLong();
             int count = pkg.ReadInt();
-            Pending request2;
-            if (!pending.TryGetValue(request, out request2) || request2.Owner != sender)
+            Pending waiting;
+            if (!pending.TryGetValue(request, out waiting) || waiting.Owner != sender)
             {
                 return;
             }
@@ -1375,7 +1375,7 @@ namespace RalroNix
                     reply.Values[i] = pkg.ReadInt();
                 }
             }
-            request2.Done(reply);
+            waiting.Done(reply);
         }
 
         // A test stack of the given size, quality and crafter.

@@ -307,7 +307,7 @@ namespace RalroNix
         {
             try
             {
-                Eligible(zdo, ageMinutes, smelter);
+                CatchUp(zdo, ageMinutes, smelter);
             }
             catch (Exception e)
             {
@@ -315,7 +315,7 @@ namespace RalroNix
             }
         }
 
-        private static void Eligible(ZDO zdo, float ageMinutes, bool smelter)
+        private static void CatchUp(ZDO zdo, float ageMinutes, bool smelter)
         {
             if (!Free(zdo, true))
             {
@@ -555,7 +555,7 @@ namespace RalroNix
             string preferred = zdo.GetInt(ZDOVars.s_queued, 0) > 0 ? zdo.GetString(ZDOVars.s_item0, string.Empty) : string.Empty;
             double remaining = debtSeconds;
             int done = 0;
-            bool openedFire = false;
+            bool outOfFuel = false;
 
             // A cycle started this pass carries over as the bake timer, so no time is lost at
             // interval boundaries.
@@ -586,7 +586,7 @@ namespace RalroNix
 
                 if (fueled && FuelAmount(inventory, smelter, kind) < perFuel)
                 {
-                    openedFire = true;
+                    outOfFuel = true;
                     break;
                 }
 
@@ -622,7 +622,7 @@ namespace RalroNix
                 done++;
             }
 
-            if (openedFire && kind.Toggle)
+            if (outOfFuel && kind.Toggle)
             {
                 // No fuel left and this machine has the fire switch: it goes out, and is marked to
                 // light again once the fuel is back. The fuel count is cleared as well.
@@ -646,12 +646,12 @@ namespace RalroNix
             // Leftover seconds (no room, no ore) are forfeited now instead of on a later pass.
             zdo.Set(ZDOVars.s_startTime, now.Ticks);
             caughtUp++;
-            if (ConveyorServer.LogMoves && (done > 0 || openedFire))
+            if (ConveyorServer.LogMoves && (done > 0 || outOfFuel))
             {
                 Plugin.Log.LogInfo(
                     DateTime.Now.ToString("HH:mm:ss") + " Machine " + kind.Title + " " + zdo.m_uid + " caught up "
                     + (int)debtSeconds + " s: " + done + " cycles"
-                    + (openedFire ? ", out of fuel, switched off" : string.Empty));
+                    + (outOfFuel ? ", out of fuel, switched off" : string.Empty));
             }
         }
 

@@ -54,8 +54,8 @@ namespace RalroNix
             bool horizontal = width >= height;               // "along" follows the longer side
             float along = horizontal ? u * width : v * height;
             float across = horizontal ? v * height : u * width;
-            float longW = Mathf.Max(8f, horizontal ? height : width);
-            float shortW = Mathf.Max(8f, horizontal ? width : height);
+            float acrossSpan = Mathf.Max(8f, horizontal ? height : width);
+            float alongSpan = Mathf.Max(8f, horizontal ? width : height);
             float s = seed * 7.31f;
 
             if (tag.Contains("front panel"))
@@ -68,7 +68,7 @@ namespace RalroNix
             // --- copper base plus a sheet of hammered marks -------------------------
             float bright = Noise(across * 0.8f + s, along * 0.015f + s);
             float medium = Fractal(u * 3f + s, v * 3f + s * 1.7f);
-            float streak = 0.5f + 0.5f * Mathf.Sin(across / longW * 3.4f + s);
+            float streak = 0.5f + 0.5f * Mathf.Sin(across / acrossSpan * 3.4f + s);
             float sheet = Mathf.Clamp01(0.30f * medium + 0.28f * bright + 0.42f * streak);
             Color c = sheet < 0.5f ? Color.Lerp(CopperDark, CopperMid, sheet * 2f) : Color.Lerp(CopperMid, CopperLight, (sheet - 0.5f) * 2f);
             if (Noise(across * 0.15f + s * 3f, along * 0.9f) > 0.82f) c = Color.Lerp(c, CopperLight, 0.25f); // one bright seam
@@ -96,7 +96,7 @@ namespace RalroNix
             // --- ports: darkened ends on every pipe ------------------------------------
             if (tag.Contains("port") || tag.Contains("collar") || tag.Contains("barrel") || tag.Contains("pipe"))
             {
-                float toEnd = Mathf.Max(Smooth(0.62f, 1.0f, along / shortW), Smooth(0.62f, 1.0f, 1f - along / shortW));
+                float toEnd = Mathf.Max(Smooth(0.62f, 1.0f, along / alongSpan), Smooth(0.62f, 1.0f, 1f - along / alongSpan));
                 float round = Smooth(0.55f, 0.95f, Vector2.Distance(new Vector2(u, v), new Vector2(0.5f, 0.5f)) * 2f);
                 float endFactor = Mathf.Abs(width - height) < Mathf.Max(width, height) * 0.25f ? round : toEnd;
                 float flange = Mathf.Clamp01(Smooth(0.45f, 0.70f, Fractal(u * 6f + s * 5f, v * 6f + s)) * (0.25f + 0.75f * endFactor) * 1.25f);

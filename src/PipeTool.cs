@@ -536,11 +536,11 @@ namespace RalroNix
                 }
                 else
                 {
-                    Pipe newPipe = AimedEnd();
-                    if (newPipe != null)
+                    Pipe aimed = AimedEnd();
+                    if (aimed != null)
                     {
                         rightActive = true;
-                        rightPipe = newPipe;
+                        rightPipe = aimed;
                         rightSocket = SocketPreview.Aimed;
                     }
                 }

@@ -730,8 +730,8 @@ namespace RalroNix
 
             // Per-machine push of input rings back along the face normal.
             float[] pushes;
-            string sockName = CleanName(piece.gameObject.name);
-            if (InputPush.TryGetValue(sockName, out pushes))
+            string pieceName = CleanName(piece.gameObject.name);
+            if (InputPush.TryGetValue(pieceName, out pushes))
             {
                 for (int i = 0; i < count && i < pushes.Length; i++)
                 {
@@ -741,7 +741,7 @@ namespace RalroNix
 
             // Inputs that lie on a top surface face straight up.
             int[] flatInputs;
-            if (FlatInputs.TryGetValue(sockName, out flatInputs))
+            if (FlatInputs.TryGetValue(pieceName, out flatInputs))
             {
                 foreach (int index in flatInputs)
                 {
@@ -770,7 +770,7 @@ namespace RalroNix
                     }
                 }
             }
-            if (PairedOutputs.Contains(sockName) && count > 0)
+            if (PairedOutputs.Contains(pieceName) && count > 0)
             {
                 paired = 0;
             }
@@ -1103,10 +1103,10 @@ namespace RalroNix
         /// </summary>
         internal static void BuildArrow(Transform parent, Vector3 mouth, Vector3 outward, Vector3 side, bool inward, Color color, bool worldSpace)
         {
-            Vector3 outer = mouth + outward * 0.1f;
-            Vector3 inner = mouth + outward * 0.32f;
-            Vector3 pos = inward ? inner : outer;
-            Vector3 axis = ((inward ? outer : inner) - pos).normalized;
+            Vector3 near = mouth + outward * 0.1f;
+            Vector3 far = mouth + outward * 0.32f;
+            Vector3 pos = inward ? far : near;
+            Vector3 axis = ((inward ? near : far) - pos).normalized;
 
             var arrow = new GameObject("Arrow");
             arrow.transform.SetParent(parent, false);
@@ -1162,7 +1162,7 @@ namespace RalroNix
         /// <summary>Arrow mesh along local +Z: a shaft, a collar and a cone head, vertex-colored.</summary>
         static Mesh BuildArrowMesh(Transform frame, Color color)
         {
-            const float lengthRatio = 0.145f; // shaft length
+            const float shaftLength = 0.145f;
             const int sides = 12;
 
             // Simple directional shading baked into the vertex colors.
@@ -1203,23 +1203,23 @@ namespace RalroNix
 
                 // Shaft side.
                 shaftBase[j] = vertex(rim * 0.01f, rim);
-                shaftTop[j] = vertex(rim * 0.01f + new Vector3(0f, 0f, lengthRatio), rim);
+                shaftTop[j] = vertex(rim * 0.01f + new Vector3(0f, 0f, shaftLength), rim);
                 capRim[j] = vertex(rim * 0.01f, endNormal);
-                collarInner[j] = vertex(rim * 0.01f + new Vector3(0f, 0f, lengthRatio), endNormal);
+                collarInner[j] = vertex(rim * 0.01f + new Vector3(0f, 0f, shaftLength), endNormal);
 
                 // Collar out to the head's base rim.
-                collarOuter[j] = vertex(rim * 0.03f + new Vector3(0f, 0f, lengthRatio), endNormal);
+                collarOuter[j] = vertex(rim * 0.03f + new Vector3(0f, 0f, shaftLength), endNormal);
                 Vector3 cornerNormal = new Vector3(cx * 0.075f, cy * 0.075f, 0.03f).normalized;
-                headRim[j] = vertex(rim * 0.03f + new Vector3(0f, 0f, lengthRatio), cornerNormal);
+                headRim[j] = vertex(rim * 0.03f + new Vector3(0f, 0f, shaftLength), cornerNormal);
 
                 // Cone point, shaded at its own angle.
-                float angInner = 2f * Mathf.PI * (j + 0.5f) / sides;
-                Vector3 innerPoint = new Vector3(0f, 0f, 0.22f);
-                Vector3 innerNormal = new Vector3(
-                    Mathf.Cos(angInner) * 0.075f,
-                    Mathf.Sin(angInner) * 0.075f,
+                float tipAngle = 2f * Mathf.PI * (j + 0.5f) / sides;
+                Vector3 tipPoint = new Vector3(0f, 0f, 0.22f);
+                Vector3 tipNormal = new Vector3(
+                    Mathf.Cos(tipAngle) * 0.075f,
+                    Mathf.Sin(tipAngle) * 0.075f,
                     0.03f).normalized;
-                headTip[j] = vertex(innerPoint, innerNormal);
+                headTip[j] = vertex(tipPoint, tipNormal);
             }
             for (int j = 0; j < sides; j++)
             {

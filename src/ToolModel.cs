@@ -250,8 +250,8 @@ namespace RalroNix
             float low;
             float high;
             Extent(mask, w, h, along, out low, out high);
-            int headCells = 0;
-            int jawCells = 0;
+            int lowEndCells = 0;
+            int highEndCells = 0;
             for (int y = 0; y < h; y++)
             {
                 for (int x = 0; x < w; x++)
@@ -263,15 +263,15 @@ namespace RalroNix
                     float a = AlongOf(x, y, along);
                     if (a < low + (high - low) * 0.12f)
                     {
-                        headCells++;
+                        lowEndCells++;
                     }
                     else if (a > high - (high - low) * 0.12f)
                     {
-                        jawCells++;
+                        highEndCells++;
                     }
                 }
             }
-            if (headCells > jawCells)
+            if (lowEndCells > highEndCells)
             {
                 along = -along;
                 Extent(mask, w, h, along, out low, out high);

@@ -70,7 +70,7 @@ namespace RalroNix
         internal static void Finish()
         {
             List<Island> all = new List<Island>();
-            Dictionary<Island, Vector2> mins = new Dictionary<Island, Vector2>();
+            Dictionary<Island, Vector2> sizes = new Dictionary<Island, Vector2>();
 
             foreach (Pending p in pending)
                 foreach (Island b in p.Islands)
@@ -81,7 +81,7 @@ namespace RalroNix
                         lo = Vector2.Min(lo, p.Uv[i]); hi = Vector2.Max(hi, p.Uv[i]);
                     }
                     b.Min = lo;
-                    mins[b] = new Vector2(Mathf.Max(0.004f, hi.x - lo.x), Mathf.Max(0.004f, hi.y - lo.y));
+                    sizes[b] = new Vector2(Mathf.Max(0.004f, hi.x - lo.x), Mathf.Max(0.004f, hi.y - lo.y));
                     all.Add(b);
                 }
 
@@ -91,7 +91,7 @@ namespace RalroNix
             {
                 foreach (Island b in all)
                 {
-                    Vector2 d = mins[b];
+                    Vector2 d = sizes[b];
                     b.W = Mathf.Max(2, Mathf.CeilToInt(d.x * density));
                     b.H = Mathf.Max(2, Mathf.CeilToInt(d.y * density));
                 }

@@ -75,15 +75,15 @@ namespace RalroNix
                     // faces: a filled copy of every triangle, in that island's colour
                     for (int i = 0; i + 2 < t.Triangles.Length; i += 3)
                     {
-                        int a = t.Triangles[i], c2 = t.Triangles[i + 1], ccc = t.Triangles[i + 2];
-                        Fill(px, t.Uv[a] * s, t.Uv[c2] * s, t.Uv[ccc] * s, colors[island[a]]);
+                        int a = t.Triangles[i], b = t.Triangles[i + 1], c = t.Triangles[i + 2];
+                        Fill(px, t.Uv[a] * s, t.Uv[b] * s, t.Uv[c] * s, colors[island[a]]);
                     }
                     // wireframe over the top: the exact seams the model has
                     Color32 wire = new Color32(235, 235, 235, 255);
                     for (int i = 0; i + 2 < t.Triangles.Length; i += 3)
                     {
-                        Vector2 a = t.Uv[t.Triangles[i]] * s, c2 = t.Uv[t.Triangles[i + 1]] * s, ccc = t.Uv[t.Triangles[i + 2]] * s;
-                        Line(px, a, c2, wire); Line(px, c2, ccc, wire); Line(px, ccc, a, wire);
+                        Vector2 a = t.Uv[t.Triangles[i]] * s, b = t.Uv[t.Triangles[i + 1]] * s, c = t.Uv[t.Triangles[i + 2]] * s;
+                        Line(px, a, b, wire); Line(px, b, c, wire); Line(px, c, a, wire);
                     }
                 }
                 Texture2D tpl = new Texture2D(s, s, TextureFormat.RGBA32, false);
