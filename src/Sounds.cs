@@ -108,17 +108,15 @@ public static class Sounds
 
         var soundHost = host.AddComponent<SoundHost>();
 
-        var dir = RalroNix.Plugin.AssetDirectory();
-
-        Ensure(soundHost, dir, SnapFile);
-        Ensure(soundHost, dir, UndoFile);
-        Ensure(soundHost, dir, InputFile);
-        Ensure(soundHost, dir, OutputFile);
-        Ensure(soundHost, dir, DisconnectFile);
-        Ensure(soundHost, dir, PlaceFile);
+        Ensure(soundHost, SnapFile);
+        Ensure(soundHost, UndoFile);
+        Ensure(soundHost, InputFile);
+        Ensure(soundHost, OutputFile);
+        Ensure(soundHost, DisconnectFile);
+        Ensure(soundHost, PlaceFile);
     }
 
-    private static void Ensure(SoundHost h, string dir, string file)
+    private static void Ensure(SoundHost h, string file)
     {
         if (Clips.ContainsKey(file))
         {
